@@ -1,0 +1,6 @@
+using Newtonsoft.Json;
+
+namespace Janus.MessageHandler
+{
+	internal delegate void MessageTimedOutDelegate(MessageItem msg);
+}
