@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronEthernetHelper;
 using Crestron.SimplSharp.CrestronSockets;
 using Crestron.SimplSharp.WebScripting;
 using Crestron.SimplSharp.Cryptography;

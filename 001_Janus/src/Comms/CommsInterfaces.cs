@@ -89,9 +89,9 @@ namespace Janus.Comms {
 		string RemoteAddress { get; }
 		string LocalAddress { get; }
 
-		event Comms.Socket.J_SocketStatusChangeEventHandler SocketStatusChange;
-		event Comms.Socket.J_SocketRXEventHandler DataRX;
-		event Comms.Socket.J_SocketTXEventHandler DataTX;
+		event Socket.J_SocketStatusChangeEventHandler SocketStatusChange;
+		event Socket.J_SocketRXEventHandler DataRX;
+		event Socket.J_SocketTXEventHandler DataTX;
 		void SendDataASync(byte[] theData);
 		void ConnectTo(string host, int port, int bufferSize);
 		void ConnectTo(string host, int port);

@@ -5,7 +5,7 @@ namespace Janus.Comms
     using System.Collections.Generic;
     using System.Linq;
     using System.Text;
-    using Crestron.SimplSharp.Cryptography;
+    using global::Crestron.SimplSharp.Cryptography;
     using Janus.Debug;
     using System.Net;
 

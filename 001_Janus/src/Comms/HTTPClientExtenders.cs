@@ -6,14 +6,14 @@ namespace Janus.Comms
     using Janus.Timer;
     using Janus.Utils;
     
-    using CrestronSimplSharpNetHTTP = Crestron.SimplSharp.Net.Http;
+    using CrestronSimplSharpNetHTTP = global::Crestron.SimplSharp.Net.Http;
 
     public struct HTTPClientTimeout
     {
         public DateTime Timeout { get; set; }
-        public Crestron.SimplSharp.Net.Http.HttpClient Client { get; set; }
+        public global::Crestron.SimplSharp.Net.Http.HttpClient Client { get; set; }
 
-        public HTTPClientTimeout(DateTime d, Crestron.SimplSharp.Net.Http.HttpClient c)
+        public HTTPClientTimeout(DateTime d, global::Crestron.SimplSharp.Net.Http.HttpClient c)
             : this()
         {
             Timeout = d;

@@ -4,7 +4,7 @@ using Janus.Debug;
 namespace Janus.Comms {
 	internal delegate void SocketStatusChangedEventHandler(object sender, Socket.J_SocketStatus status);
 
-	internal abstract class Socket : IDisposable
+	internal abstract partial class Socket : IDisposable
 	{
 
 		public enum J_SocketStatus { 
@@ -13,22 +13,10 @@ namespace Janus.Comms {
 			CONNECTED = 0x04		// Represents Crestron.SimplSharp.CrestronSockets.SocketStatus.SOCKET_STATUS_CONNECTED
 		}
 
-		protected const int DEFAULT_BUFFERSIZE = 0x8000;
-
-		public abstract void ConnectTo( string host, int port, int bufferSize );
-
-		public abstract void ConnectTo( string host, int port );
-
-		public abstract void Disconnect();
-
 		public event DataReceivedEventHandler RxEvent;
 		public event DataSentEventHandler TxEvent;
 
 		public event SocketStatusChangedEventHandler onSocketStatusChanged;
-
-		public abstract void SendData( byte[] theData );
-
-		public abstract void SendDataASync( byte[] theData );
 
 		protected virtual void Raise_RX( object sender, byte[] data ) {
 			if( RxEvent != null ) RxEvent( sender, data );

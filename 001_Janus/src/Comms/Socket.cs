@@ -3,14 +3,8 @@ using Crestron.SimplSharp;
 
 namespace Janus.Comms
 {
-	internal abstract class Socket
+	internal abstract partial class Socket
 	{
-		public enum J_SocketStatus
-		{
-			DISCONNECTED,
-			CONNECTING,
-			CONNECTED
-		}
 		public const int DEFAULT_BUFFERSIZE = 32000;
 		public delegate void J_SocketStatusChangeEventHandler(Socket j_Socket, J_SocketStatus status);
 		public delegate void J_SocketRXEventHandler(Socket j_Socket, byte[] theData);

@@ -5,7 +5,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.Reflection;
 using Crestron.SimplSharp.WebScripting;
 
 

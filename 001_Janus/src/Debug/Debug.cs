@@ -993,7 +993,7 @@ namespace Janus.Debug
 			ConsoleOut("debug retries");
 		}
 
-        public void BroadcastSetupFromContext(Crestron.SimplSharp.WebScripting.HttpCwsContext context)
+        public void BroadcastSetupFromContext(global::Crestron.SimplSharp.WebScripting.HttpCwsContext context)
         {
             _debugBroadcaster.ProcessRequest(context);
         }

@@ -1,10 +1,10 @@
-using Crestron.RAD.Common.Exceptions;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Transports;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher.Extender;
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Text.RegularExpressions;
 using Janus.Utils;
 
@@ -18,6 +18,13 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         int ITcp.Port
         {
             get { return base.Port; }
+        }
+
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            Port = port;
+            Protocol = new AVSwitcherDirector_Protocol(_model, new TcpTransport(), Id, ipAddress.ToString(), (ushort)port);
+            Protocol.Initialize(DriverData);
         }
         #endregion
 

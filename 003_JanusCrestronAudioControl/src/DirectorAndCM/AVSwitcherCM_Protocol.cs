@@ -4,16 +4,12 @@ using System.Linq;
 
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher.Extender;
-using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Transports;
-using Crestron.RAD.Common.Enums;
 
-using Janus.AudioControl.DirectorAndCM;
 using Janus.Utils;
 
 using Debug = Janus.Debug.Debug;
-using Janus.Utils.Helpers;
 
 namespace Janus.Crestron.AudioControl.DirectorAndCM
 {
@@ -37,7 +33,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 
             if (argv[0].ToLower().Contains("debug"))
             {
-                Debug.ConsoleCommand(argv);
+                Janus.Debug.Debug.ConsoleCommand(argv);
             }
         }
 
@@ -389,6 +385,6 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         /// <summary>
         /// Common static RAD debug segment
         /// </summary>
-        protected static readonly Debug DBG = Debug.DBG;
+        protected static readonly Janus.Debug.Debug DBG = Janus.Debug.Debug.DBG;
     }
 }

@@ -1,11 +1,10 @@
 using System;
+using System.Net;
 using Crestron.SimplSharp;
 using Crestron.RAD.Common.Interfaces;
+using Crestron.RAD.Common.Transports;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
 
-using Janus.AudioControl.DirectorAndCM;
-using Janus.Utils.Enums;
-using Janus.Utils.Fusion;
 using Debug = Janus.Debug.Debug;
 
 
@@ -20,6 +19,13 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         public Switcher() : base() { }
 
         int ITcp.Port { get { return base.Port; } }
+
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            Port = port;
+            Protocol = new AVSwitcherCM_Protocol(new TcpTransport(), Id, ipAddress.ToString(), port);
+            Protocol.Initialize(DriverData);
+        }
 
     }
 }

@@ -6,7 +6,7 @@ namespace Janus.Crestron.AudioControl.M6400.IP
     {
         public AVSwitcher_AudioControl_M6400_IP()
         {
-            _model = SwitcherDirector.DirectorModels.M640;
+            _model = SwitcherDirector.DirectorModels.M6400;
         }
     }
 }

@@ -1,6 +1,4 @@
 using Crestron.SimplSharp;
-using Crestron.RAD.Common;
-using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher.Extender;
@@ -11,7 +9,7 @@ using Debug = Janus.Debug.Debug;
 
 namespace Janus.Crestron.AudioControl.CM4_750.IP
 {
-    public class AVSwitcher_AudioControl_CM4_750_IP : SwitcherCM
+    public class AVSwitcher_AudioControl_CM4_750_IP : Switcher
     {
         private readonly string _deviceId;
         private readonly string _name;

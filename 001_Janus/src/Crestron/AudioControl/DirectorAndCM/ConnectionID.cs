@@ -19,7 +19,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 		public const ushort MASK_VALID  = 0x0080;
 		public const ushort MASK_DANTE  = 0xFF00;
 
-		private static readonly Regex SOURCE_NAME = new Regex("([A-Z]+)([a-z0-9]+)([A-Z]+)?([0-9]+)?",RegexOptions.Compiled|RegexOptions.CultureInvariant);
+		private static readonly Regex SOURCE_NAME = new Regex("([A-Z]+)([a-z0-9]*)([A-Z]+)?([0-9]+)?",RegexOptions.Compiled|RegexOptions.CultureInvariant);
 
 		public static string InputIDToName(ushort inputID)
 		{

@@ -1,5 +1,4 @@
 using Crestron.SimplSharp;
-using InfCS_CrestronHelpers.Helpers;
 using Janus.Debug;
 
 namespace Janus.Crestron.AudioControl.DirectorAndCM

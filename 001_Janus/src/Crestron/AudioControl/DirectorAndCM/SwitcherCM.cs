@@ -379,8 +379,8 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             int outIndex = ConnectionID.IndexFromID(output);
             switch (outType)
             {
-                case ConnectionID.ID_TYPE_DIGITAL: return outIndex + 4;
-                case ConnectionID.ID_TYPE_ANALOG: return outIndex;
+                case ConnectionID.TYPE_DIGITAL: return outIndex + 4;
+                case ConnectionID.TYPE_ANALOG: return outIndex;
                 default: return outIndex + NUM_ZONES;
             }
         }
@@ -676,19 +676,19 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // fixed; only the first numAnalogZones are exposed through AnalogZones.
             for (i = 0; i < SwitcherCM.NUM_ANALOG_ZONES; i++)
             {
-                this._zonesAndGroups[i] = ConnectionID.ConstructOutputID(danteDeviceID, false, ConnectionID.ID_TYPE_ANALOG, (ushort)i);
+                this._zonesAndGroups[i] = ConnectionID.ConstructOutputID(danteDeviceID, false, ConnectionID.TYPE_ANALOG, (ushort)i);
                 if (i < numAnalogZones) { this._analogZones[i] = this._zonesAndGroups[i]; }
             }
             for (j = 0; j < 2; j++)
             {
-                this._digitalZones[j] = ConnectionID.ConstructOutputID(danteDeviceID, true, ConnectionID.ID_TYPE_DIGITAL, (ushort)j);
+                this._digitalZones[j] = ConnectionID.ConstructOutputID(danteDeviceID, true, ConnectionID.TYPE_DIGITAL, (ushort)j);
                 // Digital zones take slots 4 and 5, which matches the +4 offset in OutputToIndex.
                 this._zonesAndGroups[j + 4] = this._digitalZones[j];
             }
             for (k = 0; k < 4; k++)
             {
                 // Groups take slots 6 to 9, which matches the +NUM_ZONES offset in OutputToIndex.
-                this._zonesAndGroups[k + 6] = ConnectionID.ConstructOutputID(danteDeviceID, true, ConnectionID.ID_TYPE_GROUP, (ushort)k);
+                this._zonesAndGroups[k + 6] = ConnectionID.ConstructOutputID(danteDeviceID, true, ConnectionID.TYPE_GROUP, (ushort)k);
             }
             // Input and output counts advertised to the control system. The input numbers are
             // fixed, while the analog output count follows the model.
@@ -1165,7 +1165,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                     ushort type = ConnectionID.IDType(source);
 
                     // Digital and Dante mono sources are rebuilt as stereo with the same index.
-                    if (type == ConnectionID.ID_TYPE_DIGITAL || type == ConnectionID.ID_TYPE_DANTE)
+                    if (type == ConnectionID.TYPE_DIGITAL || type == ConnectionID.TYPE_DANTE)
                     {
                         // needs to be forced to stereo
                         source = ConnectionID.ConstructInputID(deviceID, true, type, index);
@@ -1207,11 +1207,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                     }
                     else if (index > 3)
                     {   // digital
-                        input = ConnectionID.ConstructInputID(0, true, ConnectionID.ID_TYPE_DIGITAL, (ushort)(index - 3));
+                        input = ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_DIGITAL, (ushort)(index - 3));
                     }
                     else
                     {   // analog
-                        input = ConnectionID.ConstructInputID(0, true, ConnectionID.ID_TYPE_ANALOG, index);
+                        input = ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_ANALOG, index);
                     }
                 }
                 else
@@ -1224,11 +1224,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                     }
                     else if (index > 7)
                     {   // digital
-                        input = ConnectionID.ConstructInputID(0, false, ConnectionID.ID_TYPE_DIGITAL, (ushort)(index - 7));
+                        input = ConnectionID.ConstructInputID(0, false, ConnectionID.TYPE_DIGITAL, (ushort)(index - 7));
                     }
                     else
                     {   // analog
-                        input = ConnectionID.ConstructInputID(0, false, ConnectionID.ID_TYPE_ANALOG, index);
+                        input = ConnectionID.ConstructInputID(0, false, ConnectionID.TYPE_ANALOG, index);
                     }
                 }
             }
@@ -1263,7 +1263,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                     }
                 }
 
-                input = ConnectionID.ConstructInputID(this.DanteInfo.id, stereo, ConnectionID.ID_TYPE_DANTE, index);
+                input = ConnectionID.ConstructInputID(this.DanteInfo.id, stereo, ConnectionID.TYPE_DANTE, index);
             }
 
             return input;

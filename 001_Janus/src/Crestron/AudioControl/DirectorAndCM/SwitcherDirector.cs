@@ -409,7 +409,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             }
             // For example, on an M4800 (row 2, with 4 in the analog column), a local analog source
             // with index 3 passes and index 4 fails.
-            return ((sourceDeviceID == 0 || type == ConnectionID.DANTE_RCVR) && sourceIdx < maxInputs);
+            return ((sourceDeviceID == 0 || type == ConnectionID.TYPE_DANTE) && sourceIdx < maxInputs);
         }
 
         private bool validZoneForModel(ushort zone)
@@ -418,11 +418,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // unrecognised ID, is rejected, and the device part of the ID is not checked here.
             switch (ConnectionID.IDType(zone))
             {
-                case ConnectionID.ANALOG:
+                case ConnectionID.TYPE_ANALOG:
                     return (ConnectionID.IndexFromID(zone) < _analogZones.Length);
-                case ConnectionID.DANTE_SOURCE:
+                case ConnectionID.TYPE_DIGITAL:
                     return (ConnectionID.IndexFromID(zone) < _digitalZones.Length);
-                case ConnectionID.ZONEGROUP:
+                case ConnectionID.TYPE_GROUP:
                     return (ConnectionID.IndexFromID(zone) < _groups.Length);
                 default:
                     return false;
@@ -438,11 +438,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // index the caches.
             switch (ConnectionID.IDType(zone))
             {
-                case ConnectionID.ANALOG:
+                case ConnectionID.TYPE_ANALOG:
                     return ConnectionID.IndexFromID(zone);
-                case ConnectionID.DANTE_SOURCE:
+                case ConnectionID.TYPE_DIGITAL:
                     return _analogZones.Length + ConnectionID.IndexFromID(zone);
-                case ConnectionID.ZONEGROUP:
+                case ConnectionID.TYPE_GROUP:
                     return _analogZones.Length + _digitalZones.Length + ConnectionID.IndexFromID(zone);
                 default:
                     return -1;
@@ -601,24 +601,24 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 // Each entry is a full output ID built from the Dante ID byte, the type and the
                 // 0-based index. These are the IDs that validation, polling and feedback use.
-                _analogZones[i] = ConnectionID.ConstructOutputID(newDante, true, ConnectionID.ANALOG, i);
+                _analogZones[i] = ConnectionID.ConstructOutputID(newDante, true, ConnectionID.TYPE_ANALOG, i);
             }
             for (ushort i = 0; i < _digitalZones.Length; ++i)
             {
-                _digitalZones[i] = ConnectionID.ConstructOutputID(newDante, true, ConnectionID.DANTE_SOURCE, i);
+                _digitalZones[i] = ConnectionID.ConstructOutputID(newDante, true, ConnectionID.TYPE_DIGITAL, i);
             }
             for (ushort i = 0; i < _groups.Length; ++i)
             {
-                _groups[i] = ConnectionID.ConstructOutputID(newDante, true, ConnectionID.ZONEGROUP, i);
+                _groups[i] = ConnectionID.ConstructOutputID(newDante, true, ConnectionID.TYPE_GROUP, i);
             }
 
             // Input counts come from the model's MAX_INPUTS row, and output counts from the arrays
             // just built.
             _connectionCounts = new DeviceConnections
             {
-                AnalogInputs = MAX_INPUTS[(int)_model, ConnectionID.ANALOG >> 5],
-                DigitalInputs = MAX_INPUTS[(int)_model, ConnectionID.DANTE_SOURCE >> 5],
-                NonACDanteInputs = MAX_INPUTS[(int)_model, ConnectionID.DANTE_RCVR >> 5],
+                AnalogInputs = MAX_INPUTS[(int)_model, ConnectionID.TYPE_ANALOG >> 5],
+                DigitalInputs = MAX_INPUTS[(int)_model, ConnectionID.TYPE_DIGITAL >> 5],
+                NonACDanteInputs = MAX_INPUTS[(int)_model, ConnectionID.TYPE_DANTE >> 5],
                 AnalogOutputs = _analogZones.Length,
                 DigitalOutputs = _digitalZones.Length,
                 Groups = _groups.Length
@@ -1420,7 +1420,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 DBG.d("setVolumeStep - Zone Invalid for Model : " + zone);
             }
-            else if (ConnectionID.IDType(zone) == ConnectionID.ZONEGROUP)
+            else if (ConnectionID.IDType(zone) == ConnectionID.TYPE_GROUP)
             {
                 // Don't work out the new value, the Director does this itself.
                 sendToQueue(ConnectionID.OutputIDToName(zone)
@@ -1548,7 +1548,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 DBG.d("setBassStep - Zone Invalid for Model : " + zone);
             }
-            else if (ConnectionID.IDType(zone) == ConnectionID.ZONEGROUP)
+            else if (ConnectionID.IDType(zone) == ConnectionID.TYPE_GROUP)
             {
                 // Don't work out the new value, the Director does this itself.
                 sendToQueue(ConnectionID.OutputIDToName(zone)
@@ -1617,7 +1617,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 DBG.d("setTrebleStep - Zone Invalid for Model : " + zone);
             }
-            else if (ConnectionID.IDType(zone) == ConnectionID.ZONEGROUP)
+            else if (ConnectionID.IDType(zone) == ConnectionID.TYPE_GROUP)
             {
                 // Don't work out the new value, the Director does this itself.
                 sendToQueue(ConnectionID.OutputIDToName(zone)
@@ -1679,7 +1679,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 DBG.d("setLipsyncStep - Zone Invalid for Model : " + zone);
             }
-            else if (ConnectionID.IDType(zone) != ConnectionID.ZONEGROUP)
+            else if (ConnectionID.IDType(zone) != ConnectionID.TYPE_GROUP)
             {
                 // Only single zones step, by 1 within 0..19. Groups get no command.
                 ZoneSetLipsync(zone, stepValue(incLipsync, _zoneLipsync[OutputToIndex(zone)], Lipsync.MAX, Lipsync.MIN, Lipsync.INCREMENT));
@@ -1734,7 +1734,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 }
                 // Remote source that's a receiver (if ID library is working correctly, this should be the only remote type allowed
                 // through the initial validity check in ZoneSetAudioInput().
-                else if (!ConnectionID.IsStereoID(input) && type == ConnectionID.DANTE_RCVR)
+                else if (!ConnectionID.IsStereoID(input) && type == ConnectionID.TYPE_DANTE)
                 {
                     // Halves the index of a mono remote receiver, so 2 and 3 both become 1 and 0
                     // and 1 become 0. Stereo IDs are left alone.
@@ -1758,7 +1758,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             }
             else
             {
-                input = ConnectionID.ConstructInputID(0, true, ConnectionID.ANALOG, ConnectionID.IndexFromID(input));
+                input = ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_ANALOG, ConnectionID.IndexFromID(input));
             }
 
             return input;
@@ -1775,7 +1775,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             }
             else
             {
-                input = ConnectionID.ConstructInputID(DanteInfo.id, true, ConnectionID.DANTE_RCVR, ConnectionID.IndexFromID(input));
+                input = ConnectionID.ConstructInputID(DanteInfo.id, true, ConnectionID.TYPE_DANTE, ConnectionID.IndexFromID(input));
             }
             return input;
         }

@@ -409,7 +409,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 						var device = newDevices[i];
 						validDevices = device == null || (device.id == i + 1
 						                                 && Enum.IsDefined(typeof(DanteModel), device.model)
-						                                 && (device.model == DanteModel.NONE
+						                                 && (device.model == DanteModel.None
 						                                        || Janus.Utils.IP.validateIPv4Address(device.ipAddress) && device.port > 0));
 					}
 				}
@@ -421,7 +421,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 					{
 						if(newDevices[i] != null)
 						{
-							if(newDevices[i].model == DanteModel.NONE)
+							if(newDevices[i].model == DanteModel.None)
 							{
 								// No (new) device, default to not connected
 								newDevices[i].connected = false;
