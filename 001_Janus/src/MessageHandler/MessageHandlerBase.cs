@@ -255,6 +255,10 @@ namespace Janus.MessageHandler {
 				_pingTimer.Stop();
 				_pingTimer.CreateTimer(PING_TIME_PERIOD);
 			}
+			// Messages queued while connecting go out now
+			if (_currentMessage == null && _lstMessages.Count > 0) {
+				SendNextMessage();
+			}
 		}
 
 		/// <summary>
