@@ -170,6 +170,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 
         private ushort _inputIdFromIdent(string ident)
         {
+            if (GetExtenderByApiIdentifier(ident) == null)
+            {
+                DBG.e($"Unknown id: {ident}");
+                return 0;
+            }
             try
             {
                 var id = Int32.Parse(ident.Replace("INPUT#", ""));
@@ -187,6 +192,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         }
         private ushort _outputIdFromIdent(string ident)
         {
+            if (GetExtenderByApiIdentifier(ident) == null)
+            {
+                DBG.e($"Unknown id: {ident}");
+                return 0;
+            }
             try
             {
                 bool isGroup = ident.IndexOf("GROUP#") >= 0;
