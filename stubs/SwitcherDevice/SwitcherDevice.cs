@@ -59,6 +59,8 @@ namespace SwitcherDevice
 
 		public Zone this[string name] { get { lock (Zones) return Zones[name]; } }
 
+		public bool HasReceived(string line) { lock (Zones) return Received.Contains(line); }
+
 		public void Start()
 		{
 			_listener.Start();
@@ -105,13 +107,13 @@ namespace SwitcherDevice
 			}
 		}
 
-		/// <summary>The whole answer to one line: the CM echoes each line before its reply, the Director only replies.</summary>
+		/// <summary>The whole answer to one line: its echo (ended by "\r\n" on a CM, "\r" on a Director), then its reply.</summary>
 		public string Handle(string command)
 		{
 			Received.Add(command);
 			string reply = Reply(command);
 			if (reply == null) reply = "xx" + command + "xx\r\n";
-			return _cm ? command + "\r\n" + reply : reply;
+			return command + (_cm ? "\r\n" : "\r") + reply;
 		}
 
 		private string Reply(string command)

@@ -25,6 +25,7 @@ namespace Janus.Tests
 			((ITcp)driver).Initialize(IPAddress.Loopback, _device.Port);
 			AAudioVideoSwitcherProtocol protocol = driver.Protocol;
 			Wait.Until(() => protocol.IsConnected && protocol.GetExtenderByApiIdentifier("OUTPUT#2").VolumePercent == 45);
+			Wait.Until(() => _device.HasReceived(mode == "cm" ? "INPUTMODE?" : "Z8lipsync?")); // the end of the first poll
 			return protocol;
 		}
 

@@ -237,7 +237,14 @@ namespace Janus.MessageHandler {
 				DBG.v("Unlocked queue after add message");
 			}
 			DBG.d("AddMessage _connectState  " + _connectState + "   _commsOpen " + _commsOpen);
-            if (_currentMessage != null && (_lstMessages.Count > 0) && _lstMessages.First().getQueueAge() > 120) //is it stuck?
+            bool stuck;
+            try {
+                _messagesLock.Lock(); // the network thread may take the first message meanwhile
+                stuck = _currentMessage != null && (_lstMessages.Count > 0) && _lstMessages.First().getQueueAge() > 120;
+            } finally {
+                _messagesLock.Unlock();
+            }
+            if (stuck) //is it stuck?
             {
         		DBG.w("Queue has been blocked for 2 minutes. Cancelling wait for response to ["+_currentMessage.Tag+"]: "+_safeMsg(_currentMessage.Message));
                 _currentMessage = null;

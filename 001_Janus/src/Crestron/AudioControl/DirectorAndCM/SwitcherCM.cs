@@ -1430,7 +1430,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         internal void ProcessLipSyncQuery(string data, MsgItemCM lastMsg)
         {
             DBG.d("ProcessLipSyncQuery " + data);
-            Match match = Regex.Match(lastMsg.Tag, @"LIPSYNC.*(\d+)", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(lastMsg.Tag, @"LIPSYNC_(\d+)", RegexOptions.IgnoreCase);
             if (match.Success)
             {
                 DBG.v("match :: " + match.Groups[1].Value);

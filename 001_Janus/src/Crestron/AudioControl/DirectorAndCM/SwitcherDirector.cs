@@ -167,8 +167,9 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         /// </summary>
         private int[] _zoneMute = new int[16];
         /// <summary>
-        /// Group value the device reported for each zone. The updateGroup*Fb methods compare it
-        /// with a group ID to find member zones, and SetGroup compares it with the requested group.
+        /// Group value the device reported for each zone (0 for none, else the group number). The
+        /// updateGroup*Fb methods compare it with a group ID's number to find member zones, and
+        /// SetGroup compares it with the requested group.
         /// </summary>
         private int[] _zoneGroup = new int[16];
 
@@ -1192,13 +1193,13 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // Group feedback
             if (ZoneVolumeDelegate != null)
             {
-                // Reports the group ID first. Then every analog zone whose cached group equals
-                // that ID gets the same value; digital zones are never included.
+                // Reports the group ID first. Then every analog zone whose cached group number is
+                // that ID's gets the same value; digital zones are never included.
                 ZoneVolumeDelegate(group, value);
             }
             for (ushort i = 0; i < _analogZones.Length; ++i)
             {
-                if (_zoneGroup[i] == group)
+                if (_zoneGroup[i] == ConnectionID.IndexFromID(group) + 1)
                 {
                     // Individual zone feedback
                     updateVolumeFb(_analogZones[i], value);
@@ -1229,7 +1230,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             }
             for (ushort i = 0; i < _analogZones.Length; ++i)
             {
-                if (_zoneGroup[i] == group)
+                if (_zoneGroup[i] == ConnectionID.IndexFromID(group) + 1)
                 {
                     // Individual zone feedback
                     updateBassFb(_analogZones[i], value);
@@ -1260,7 +1261,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             }
             for (ushort i = 0; i < _analogZones.Length; ++i)
             {
-                if (_zoneGroup[i] == group)
+                if (_zoneGroup[i] == ConnectionID.IndexFromID(group) + 1)
                 {
                     // Individual zone feedback
                     updateTrebleFb(_analogZones[i], value);
