@@ -250,7 +250,7 @@ namespace Janus.MessageHandler {
                 _currentMessage = null;
             }
 			if (_connectState >= OPERATIONAL && _currentMessage == null) {
-				SendNextMessage();
+				SendIfIdle();
 			} else if (_commsOpen) {
 				this.Connect();
 			}
@@ -263,8 +263,19 @@ namespace Janus.MessageHandler {
 				_pingTimer.CreateTimer(PING_TIME_PERIOD);
 			}
 			// Messages queued while connecting go out now
-			if (_currentMessage == null && _lstMessages.Count > 0) {
-				SendNextMessage();
+			SendIfIdle();
+		}
+
+		/// Sends the next queued message unless one awaits its response. The caller's thread and the
+		/// network's may both try, so the check and the send hold the queue lock.
+		private void SendIfIdle() {
+			try {
+				_messagesLock.Lock();
+				if (_currentMessage == null && _lstMessages.Count > 0) {
+					SendNextMessage();
+				}
+			} finally {
+				_messagesLock.Unlock();
 			}
 		}
 
@@ -477,6 +488,15 @@ namespace Janus.MessageHandler {
 		}
 
 		protected internal void SendNextMessage(bool immediatePoll) {
+			try {
+				_messagesLock.Lock(); // one sender at a time, see SendIfIdle
+				_sendNextMessage(immediatePoll);
+			} finally {
+				_messagesLock.Unlock();
+			}
+		}
+
+		private void _sendNextMessage(bool immediatePoll) {
 			if (this._delayBetweenMessagesTimer != null) {
 				DBG.d("SendNextMessage() - delaying between Messages");
 				return;
