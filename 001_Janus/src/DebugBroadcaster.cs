@@ -87,8 +87,8 @@ namespace Janus
 		                        }
 		                        else if (key.ToLower() == "port")
 		                        {
-		                            _setBroadcastPort(short.Parse(value));
-		                            jResponse.Add(new JProperty("port", short.Parse(value))); 
+		                            _setBroadcastPort(int.Parse(value));
+		                            jResponse.Add(new JProperty("port", int.Parse(value))); 
 		                            context.Response.StatusCode = 200;
 		                        }
 		                    }

@@ -94,7 +94,7 @@ namespace Crestron.SimplSharp.WebScripting
 		internal HttpCwsRequest(HttpListenerRequest request)
 		{
 			HttpMethod = request.HttpMethod;
-			Path = request.Url.AbsolutePath;
+			Path = request.RawUrl.Split('?')[0]; // as the client sent it, dot segments included
 			Url = request.Url;
 			QueryString = request.QueryString;
 			ContentLength = (int)request.ContentLength64;

@@ -73,7 +73,7 @@ namespace SwitcherDevice
 						new Thread(() => Serve(client)) { IsBackground = true }.Start();
 					}
 				}
-				catch (SocketException) { }
+				catch (Exception) { } // stopped
 			}) { IsBackground = true }.Start();
 		}
 

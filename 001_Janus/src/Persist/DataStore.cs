@@ -113,7 +113,7 @@ public class DataStore : IEnumerable<string>, IDisposable
         {
             path = Path.Combine(Directory.GetApplicationRootDirectory(), "user");
             path = Path.Combine(path, "JanusPersist");
-            path = Path.Combine(path, JANUS_PERSIST_FILE);
+            path = Path.Combine(path, databasePath);
         }
 
         this._persistFile = path + JANUS_PERSIST_FILE;
