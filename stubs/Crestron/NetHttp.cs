@@ -233,6 +233,7 @@ namespace Crestron.SimplSharp.Net.Http
 
 namespace Crestron.SimplSharp.Net.Https
 {
+	using System.Security.Cryptography.X509Certificates;
 	using Crestron.SimplSharp.Net.Http;
 
 	public enum RequestType { Get, Post, Put, Delete }
@@ -299,11 +300,23 @@ namespace Crestron.SimplSharp.Net.Https
 			return response;
 		}
 
-		private bool Verify(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert,
-			System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors errors)
+		private bool Verify(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
 		{
 			if (!PeerVerification) return true;
 			if (!HostVerification) errors &= ~SslPolicyErrors.RemoteCertificateNameMismatch;
+			// The processor's own root store, beside the system's: the user's Root store here
+			if ((errors & SslPolicyErrors.RemoteCertificateChainErrors) != 0 && cert != null)
+			{
+				using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+				using (var own = new X509Chain())
+				{
+					store.Open(OpenFlags.ReadOnly);
+					own.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+					own.ChainPolicy.CustomTrustStore.AddRange(store.Certificates);
+					own.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+					if (own.Build(new X509Certificate2(cert))) errors &= ~SslPolicyErrors.RemoteCertificateChainErrors;
+				}
+			}
 			return errors == SslPolicyErrors.None;
 		}
 

@@ -23,6 +23,12 @@ namespace Janus.Discovery {
 		public UpnpDiscoverer() {
 		}
 
+		/// <summary>The address that M-SEARCH goes to: the SSDP multicast address unless set otherwise.</summary>
+		public string SearchAddress { get; set; } = "239.255.255.250";
+
+		/// <summary>The port that M-SEARCH goes to.</summary>
+		public int SearchPort { get; set; } = 1900;
+
 		/// <summary>
 		/// Start looking for uPnP devices.
 		/// </summary>
@@ -42,7 +48,7 @@ namespace Janus.Discovery {
 			udp.SocketStatusChange += new Comms.Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
 
 			// Now bind to discovery address
-			udp.ConnectTo("239.255.255.250", 1900);
+			udp.ConnectTo(SearchAddress, SearchPort);
 
 		}
 
@@ -80,7 +86,7 @@ namespace Janus.Discovery {
 		private void MSearch() {
 			DBG.d("Sending M-SEARCH");
 
-			string MSEARCH = "M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nST: " + _serviceType +
+			string MSEARCH = "M-SEARCH * HTTP/1.1\r\nHOST: " + SearchAddress + ":" + SearchPort + "\r\nST: " + _serviceType +
 			                 "\r\nMAN:\"ssdp:discover\"\r\nMX:3\r\n\r\n";
 			byte[] MSEARCHDATA = System.Text.Encoding.ASCII.GetBytes(MSEARCH);
 			udp.SendData(MSEARCHDATA);
