@@ -274,7 +274,10 @@ public class DataStore : IEnumerable<string>, IDisposable
         /// <param name="conn"> The query of the iterator operation.</param>
         internal DSEnumerator(TSDictionary<string, string> conn)
         {
-            this._reader = conn.Keys.GetEnumerator();
+            using (var keys = conn.Keys) // the enumerator holds the store's lock itself, until disposed
+            {
+                this._reader = keys.GetEnumerator();
+            }
             this._current = null;
         }
 

@@ -130,7 +130,7 @@ namespace Janus.Timer
 		/// <param name="state">Not used</param>
 		private void TimerCallback(object state)
 		{
-			_running = false;
+			_running = _running && _repeat > 0; // a repeating timer runs on until stopped
 			if (Callback != null)
 			{
 				_myDebug(DBG.v, $"{Name ?? ""}: Calling timer callback ");

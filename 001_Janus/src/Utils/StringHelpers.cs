@@ -14,7 +14,7 @@ namespace Janus.Utils
 			var results = new List<int>();
 
 			if( !String.IsNullOrEmpty(text) ) {
-				if (text.Contains(",")) {
+				if (text.Contains(",") || text.Contains("-")) {
 					var strRangeArray = text.Split (',');
 					if (strRangeArray != null)
 						foreach (var strRange in strRangeArray) {
