@@ -41,7 +41,7 @@ namespace Janus.MessageHandler
 			this.Timeout = timeout;
 		}
 		
-		public MessageItem(MessageItem messageItem) : this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, 0)
+		public MessageItem(MessageItem messageItem) : this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, messageItem.Priority)
 		{
 			
 		}
