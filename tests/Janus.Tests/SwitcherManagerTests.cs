@@ -17,6 +17,7 @@ namespace Janus.Tests
 		private readonly Device _director = new Device("director", 0);
 		private readonly System.Net.Http.HttpClient _http;
 		private SwitcherManager _manager;
+		private readonly string _root = Path.Combine(Path.GetTempPath(), "janus-" + Guid.NewGuid());
 
 		internal static int FreePort()
 		{
@@ -29,9 +30,8 @@ namespace Janus.Tests
 
 		public SwitcherManagerTests()
 		{
-			string root = Path.Combine(Path.GetTempPath(), "janus-" + Guid.NewGuid());
-			Directory.CreateDirectory(Path.Combine(root, "user", "JanusPersist"));
-			Environment.SetEnvironmentVariable("CRESTRON_APP_ROOT", root);
+			Directory.CreateDirectory(Path.Combine(_root, "user", "JanusPersist"));
+			Environment.SetEnvironmentVariable("CRESTRON_APP_ROOT", _root);
 			Environment.SetEnvironmentVariable("CRESTRON_CWS_PORT", CWS_PORT.ToString());
 			_cm.Start();
 			_director.Start();
@@ -45,6 +45,7 @@ namespace Janus.Tests
 			_manager.Dispose();
 			_cm.Stop();
 			_director.Stop();
+			Directory.Delete(_root, true);
 		}
 
 		private (HttpStatusCode, string) Send(string method, string path, string body = null)
