@@ -90,8 +90,8 @@ namespace Crestron.SimplSharp.Net.Http
 		public HttpClientResponse Response { get; private set; }
 	}
 
-	/// <summary>Sends one request; a status of 400 or more throws HttpException with the response, as does a failed link without one.</summary>
-	public class HttpClient : IDisposable
+	/// <summary>What HttpClient and HttpsClient send each request with.</summary>
+	public abstract class HttpClientSettings : IDisposable
 	{
 		public string UserName { get; set; }
 		public string Password { get; set; }
@@ -101,13 +101,19 @@ namespace Crestron.SimplSharp.Net.Http
 		public int Timeout { get; set; }
 		public bool TimeoutEnabled { get; set; }
 
+		public void Dispose() { }
+	}
+
+	/// <summary>Sends one request; a status of 400 or more throws HttpException with the response, as does a failed link without one.</summary>
+	public class HttpClient : HttpClientSettings
+	{
 		public HttpClientResponse Dispatch(HttpClientRequest request)
 		{
 			var response = new HttpClientResponse();
 			try
 			{
 				response.Code = HttpDispatcher.Send(request.RequestType.ToString(), request.Url.ToString(), request.Header, request.ContentBytes,
-					UserName, Password, UserAgent, Accept, TimeoutEnabled ? Timeout : 0, null, response.Header, b => response.ContentBytes = b);
+					this, null, response.Header, b => response.ContentBytes = b);
 			}
 			catch (Exception e)
 			{
@@ -116,21 +122,18 @@ namespace Crestron.SimplSharp.Net.Http
 			if (response.Code >= 400) throw new HttpException("HTTP status " + response.Code, response, null);
 			return response;
 		}
-
-		public void Dispose() { }
 	}
 
 	internal static class HttpDispatcher
 	{
-		internal static int Send(string method, string url, IEnumerable<HttpHeader> headers, byte[] content, string userName, string password,
-			string userAgent, string accept, int timeoutSeconds, RemoteCertificateValidationCallback validate,
-			HttpHeaders responseHeaders, Action<byte[]> responseContent)
+		internal static int Send(string method, string url, IEnumerable<HttpHeader> headers, byte[] content, HttpClientSettings settings,
+			RemoteCertificateValidationCallback validate, HttpHeaders responseHeaders, Action<byte[]> responseContent)
 		{
 			var handler = new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false, UseCookies = false };
 			if (validate != null) handler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => validate(message, cert, chain, errors);
 			using (var client = new System.Net.Http.HttpClient(handler))
 			{
-				if (timeoutSeconds > 0) client.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
+				if (settings.TimeoutEnabled && settings.Timeout > 0) client.Timeout = TimeSpan.FromSeconds(settings.Timeout);
 				var message = new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod(method.ToUpperInvariant()), url);
 				string contentType = null;
 				foreach (HttpHeader header in headers)
@@ -138,10 +141,10 @@ namespace Crestron.SimplSharp.Net.Http
 					if (string.Equals(header.Name, "Content-Type", StringComparison.OrdinalIgnoreCase)) contentType = header.Value;
 					else message.Headers.TryAddWithoutValidation(header.Name, header.Value);
 				}
-				if (userName != null && !message.Headers.Contains("Authorization"))
-					message.Headers.TryAddWithoutValidation("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(userName + ":" + password)));
-				if (userAgent != null) message.Headers.TryAddWithoutValidation("User-Agent", userAgent);
-				if (accept != null) message.Headers.TryAddWithoutValidation("Accept", accept);
+				if (settings.UserName != null && !message.Headers.Contains("Authorization"))
+					message.Headers.TryAddWithoutValidation("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(settings.UserName + ":" + settings.Password)));
+				if (settings.UserAgent != null) message.Headers.TryAddWithoutValidation("User-Agent", settings.UserAgent);
+				if (settings.Accept != null) message.Headers.TryAddWithoutValidation("Accept", settings.Accept);
 				if (content != null || contentType != null)
 				{
 					message.Content = new System.Net.Http.ByteArrayContent(content ?? new byte[0]);
@@ -269,17 +272,10 @@ namespace Crestron.SimplSharp.Net.Https
 	}
 
 	/// <summary>As HttpClient, over TLS: PeerVerification checks the server's certificate chain, HostVerification its name.</summary>
-	public class HttpsClient : IDisposable
+	public class HttpsClient : HttpClientSettings
 	{
 		public bool HostVerification { get; set; }
 		public bool PeerVerification { get; set; }
-		public string UserName { get; set; }
-		public string Password { get; set; }
-		public string UserAgent { get; set; }
-		public bool KeepAlive { get; set; }
-		public string Accept { get; set; }
-		public int Timeout { get; set; }
-		public bool TimeoutEnabled { get; set; }
 
 		public HttpsClientResponse Dispatch(HttpsClientRequest request)
 		{
@@ -288,7 +284,7 @@ namespace Crestron.SimplSharp.Net.Https
 			try
 			{
 				response.Code = HttpDispatcher.Send(request.RequestType.ToString(), request.Url.ToString(), request.Header, request.ContentBytes,
-					UserName, Password, UserAgent, Accept, TimeoutEnabled ? Timeout : 0, Verify, headers, b => response.ContentBytes = b);
+					this, Verify, headers, b => response.ContentBytes = b);
 			}
 			catch (Exception e)
 			{
@@ -319,7 +315,5 @@ namespace Crestron.SimplSharp.Net.Https
 			}
 			return errors == SslPolicyErrors.None;
 		}
-
-		public void Dispose() { }
 	}
 }
