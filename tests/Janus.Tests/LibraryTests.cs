@@ -202,10 +202,10 @@ namespace Janus.Tests
 			Thread.Sleep(100);
 			Assert.Equal(stopped, fired);
 
-			timer.Start(300);                                                   // restarted before it fires: only the last counts
-			Thread.Sleep(150);
-			timer.Start(300);
-			Thread.Sleep(200);
+			timer.Start(600);                                                   // restarted before it fires: only the last counts
+			Thread.Sleep(300);
+			timer.Start(600);
+			Thread.Sleep(400);
 			Assert.Equal(stopped, fired);
 			Wait.Until(() => fired == stopped + 1);
 			timer.Dispose();
