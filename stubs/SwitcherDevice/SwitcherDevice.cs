@@ -40,8 +40,7 @@ namespace SwitcherDevice
 
 		/// <summary>Every zone and group by name: analog zones Z1.., digital zones DXOa and DXOb, groups GRP1..GRP4.</summary>
 		public readonly Dictionary<string, Zone> Zones = new Dictionary<string, Zone>();
-		/// <summary>Every line received, in order.</summary>
-		public readonly List<string> Received = new List<string>();
+		private readonly List<string> Received = new List<string>();
 
 		public Device(string mode, int port)
 		{

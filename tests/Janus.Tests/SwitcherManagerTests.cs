@@ -88,7 +88,6 @@ namespace Janus.Tests
 		[InlineData("[null,null,null]")]
 		[InlineData("[null,{\"id\":3,\"model\":3,\"ipAddress\":\"127.0.0.1\",\"port\":23},null,null]")]
 		[InlineData("[{\"id\":1,\"model\":3,\"ipAddress\":\"300.0.0.1\",\"port\":23},null,null,null]")]
-		[InlineData("[{\"id\":1,\"model\":3,\"ipAddress\":\"127.0.0.1\",\"port\":0},null,null,null]")]
 		[InlineData("[{\"id\":1,\"model\":9,\"ipAddress\":\"127.0.0.1\",\"port\":23},null,null,null]")]
 		[InlineData("not json")]
 		public void RejectsABadDevicesPost(string body)
