@@ -27,17 +27,17 @@ namespace Janus.Tests
 
 		public HttpTests()
 		{
-			// /status/N answers N; /digest wants digest authentication; /cookie sets a session; anything else echoes
+			// /status/N answers N; /digest?page=2 wants digest authentication; /cookie sets a session; anything else echoes
 			_server.Initialise(_port, (sender, e) => {
 				lock (_requests) _requests.Add(e);
 				string path = e.Request.Path;
 				if (path.StartsWith("/status/")) e.Response.Code = int.Parse(path.Substring(8));
-				else if (path == "/digest" && !ValidDigest(e.Request.Header.GetHeaderValue("Authorization")))
+				else if (path == "/digest?page=2" && !ValidDigest(e.Request.Header.GetHeaderValue("Authorization")))
 				{
 					e.Response.Code = 401;
 					e.Response.Header.SetHeaderValue("WWW-Authenticate", "Digest realm=\"janus\", nonce=\"n0nce\", qop=\"auth\"");
 				}
-				else if (path == "/cookie") e.Response.Header.SetHeaderValue("Set-Cookie", "session_id=abc123; Path=/");
+				else if (path == "/cookie") e.Response.Header.SetHeaderValue("Set-Cookie", "session_id=abc=123=; Path=/");
 				e.Response.Header.SetHeaderValue("X-Echo", e.Request.Header.GetHeaderValue("X-Test") ?? "");
 				e.Response.ContentString = e.Response.Code == 401 ? "denied" : e.Request.Method + " " + path + " " + e.Request.ContentString;
 			});
@@ -54,8 +54,8 @@ namespace Janus.Tests
 		{
 			if (authorization == null || !authorization.StartsWith("Digest ")) return false;
 			var f = authorization.Substring(7).Split(',').Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => p[0].Trim(), p => p[1].Trim('"'));
-			string expected = Md5(Md5("user:janus:secret") + ":n0nce:" + f["nc"] + ":" + f["cnonce"] + ":auth:" + Md5("GET:/digest"));
-			return f["username"] == "user" && f["uri"] == "/digest" && f["response"] == expected;
+			string expected = Md5(Md5("user:janus:secret") + ":n0nce:" + f["nc"] + ":" + f["cnonce"] + ":auth:" + Md5("GET:/digest?page=2"));
+			return f["username"] == "user" && f["uri"] == "/digest?page=2" && f["response"] == expected;
 		}
 
 		[Fact]
@@ -90,9 +90,9 @@ namespace Janus.Tests
 		{
 			var client = new HTTPClient();
 			client.Initialise("user", "secret");
-			Assert.Equal("GET /digest ", client.GetRequest(Url("/digest"), null));
+			Assert.Equal("GET /digest?page=2 ", client.GetRequest(Url("/digest?page=2"), null));
 			client.AutomaticallyProcessDigest = false;
-			Assert.Equal("denied", client.GetRequest(Url("/digest"), null));
+			Assert.Equal("denied", client.GetRequest(Url("/digest?page=2"), null));
 		}
 
 		[Fact]
@@ -105,7 +105,7 @@ namespace Janus.Tests
 			client.GetRequest(Url("/last"), null);
 			lock (_requests)
 			{
-				Assert.Equal("a=b;session_id=abc123", _requests[1].Request.Header.GetHeaderValue("Cookie"));
+				Assert.Equal("a=b;session_id=abc=123=", _requests[1].Request.Header.GetHeaderValue("Cookie"));
 				Assert.Null(_requests[2].Request.Header.GetHeaderValue("Cookie"));
 			}
 		}

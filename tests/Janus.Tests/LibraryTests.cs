@@ -77,6 +77,18 @@ namespace Janus.Tests
 		}
 
 		[Fact]
+		public void RollingTraceWrapsItsBlocksAndPrintsOldestFirst()
+		{
+			Run("debug subsystems *,rolling_trace_blocks=3");
+			Run("debug rolling on");
+			Run("debug subsystems *");                                           // the trace keeps its 3 blocks
+			var r = new JDebug("Janus.Tests.R");
+			for (int i = 0; i < 3500; i++) r.e("rt " + i);
+			int[] printed = Run("debug rolling print").Where(line => line.Contains(" rt ")).Select(line => int.Parse(line.Substring(line.LastIndexOf(' ') + 1))).ToArray();
+			Assert.Equal(Enumerable.Range(3500 - printed.Length, printed.Length), printed);
+		}
+
+		[Fact]
 		public void ReportsExceptionsRetriesAndHelp()
 		{
 			JDebug.LogException(new InvalidOperationException("kept for later"));

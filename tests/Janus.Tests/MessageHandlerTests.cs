@@ -137,6 +137,17 @@ namespace Janus.Tests
 		}
 
 		[Fact]
+		public void LeavesAMessageThatInhibitsItsTimerWaiting()
+		{
+			LineHandler handler = Handler();
+			handler.OpenComms();
+			handler.AddMessage(new MessageItem("silent\n", "S", 250, 2) { InhibitTimer = true });
+			Thread.Sleep(1500);
+			Assert.Equal(new[] { "silent" }, _server.Received);
+			Assert.Equal(1, _server.Connections);
+		}
+
+		[Fact]
 		public void ReconnectsAfterTheLinkClosesAndSpacesMessages()
 		{
 			LineHandler handler = Handler(150);

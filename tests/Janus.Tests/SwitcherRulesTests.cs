@@ -234,7 +234,7 @@ namespace Janus.Tests
 			Feedback fb;
 			SwitcherCM cm = CM(DanteModel.CM4_750D, 2, out fb);
 			Assert.Equal((In("MX2"), In("DXb"), In("V3CM3")), (cm.AdjustSourceForStereo(In("NX3")), cm.AdjustSourceForStereo(In("DX2")), cm.AdjustSourceForStereo(In("V3CM3"))));
-			Assert.Equal((In("DXb"), In("DX2"), In("MX1"), (ushort)0, (ushort)0), (cm.DanteToLocalSource(In("V2CS5")), cm.DanteToLocalSource(In("V2CM9")),
+			Assert.Equal((In("DXa"), In("DX1"), In("MX1"), (ushort)0, (ushort)0), (cm.DanteToLocalSource(In("V2CS5")), cm.DanteToLocalSource(In("V2CM9")),
 				cm.DanteToLocalSource(In("V2CS1")), cm.DanteToLocalSource(In("V3CS1")), cm.DanteToLocalSource(In("V2CS7"))));
 			Assert.Equal((In("V2CS5"), In("V2CM2"), In("V2CM11"), (ushort)0), (cm.LocalToDanteSource(In("DXa")), cm.LocalToDanteSource(In("NX2")),
 				cm.LocalToDanteSource(In("DX3")), cm.LocalToDanteSource(In("V2CS1"))));

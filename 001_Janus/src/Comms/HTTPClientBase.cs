@@ -73,7 +73,7 @@ namespace Janus.Comms
         protected Dictionary<string, string> GenerateDigestHeaders(HTTPReq req, string realm, string nonce, string qop)
         {
             Uri u = new Uri(req.Url);
-            string uri = u.AbsolutePath;
+            string uri = u.PathAndQuery;
 
             MD5 md5 = MD5.Create();
             byte[] hash1 = md5.ComputeHash(UTF8Encoding.UTF8.GetBytes(Username + ":" + realm + ":" + Password));
@@ -217,7 +217,7 @@ namespace Janus.Comms
                     // Get cookies from set cookie header
                     var cookieData = cookieFromServer
                                .Split(';')      // Split string on ';'
-                               .Select(value => value.Split('=')) // Split on '=' to produce key, value pairs
+                               .Select(value => value.Split(new char[] { '=' }, 2)) // Split on the first '=' to produce key, value pairs
                                .ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1].Replace(" ", "") : ""); // Convert to dictionary
                     if (cookieData.ContainsKey("session_id"))
                     {

@@ -211,7 +211,7 @@ namespace Janus.Debug
 				if (_rollingTrace[_rtIndex].Count >= ROLLING_TRACE_BLOCK_SIZE)
 				{
 					_rtIndex++;
-					if (_rtIndex >= _rollingTraceBlocks)
+					if (_rtIndex >= _rollingTrace.Length)
 					{
 						_rtIndex = 0;
 					}
@@ -253,11 +253,11 @@ namespace Janus.Debug
 		{
 			if (_rtIndex != uint.MaxValue)
 			{
-				for (uint i = _rtIndex; i < _rollingTraceBlocks; i++)
+				for (uint i = _rtIndex + 1; i < _rollingTrace.Length; i++)
 				{
 					_dumpRollingTraceBlock(i, filter);
 				}
-				for (uint i = 0; i < _rtIndex; i++)
+				for (uint i = 0; i <= _rtIndex; i++)
 				{
 					_dumpRollingTraceBlock(i, filter);
 				}

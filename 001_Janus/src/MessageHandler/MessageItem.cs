@@ -43,7 +43,7 @@ namespace Janus.MessageHandler
 		
 		public MessageItem(MessageItem messageItem) : this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, messageItem.Priority)
 		{
-			
+			this.InhibitTimer = messageItem.InhibitTimer;
 		}
 		
 		public MessageItem(object message) : this(message, null, BlockTagsType.NONE, -1, null, -1, 0)

@@ -1199,7 +1199,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 if (ConnectionID.IsStereoID(input))
                 {
                     // Stereo Dante indexes 0 to 3 map to analog stereo with the same index, and 4
-                    // to 5 map to digital stereo index minus 3 (4 gives 1, 5 gives 2). Anything
+                    // to 5 map to digital stereo index minus 4 (4 gives 0, 5 gives 1). Anything
                     // higher gives 0.
                     if (index > 5)
                     {   // Dante is > 12, Stereo max 6
@@ -1207,7 +1207,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                     }
                     else if (index > 3)
                     {   // digital
-                        input = ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_DIGITAL, (ushort)(index - 3));
+                        input = ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_DIGITAL, (ushort)(index - 4));
                     }
                     else
                     {   // analog
@@ -1217,14 +1217,14 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 else
                 {
                     // Mono Dante indexes 0 to 7 map to analog mono, and 8 to 11 map to digital
-                    // mono index minus 7 (8 gives 1, 11 gives 4). Anything higher gives 0.
+                    // mono index minus 8 (8 gives 0, 11 gives 3). Anything higher gives 0.
                     if (index > 11)
                     {   // Dante is > 12, Mono max 12
                         input = 0;
                     }
                     else if (index > 7)
                     {   // digital
-                        input = ConnectionID.ConstructInputID(0, false, ConnectionID.TYPE_DIGITAL, (ushort)(index - 7));
+                        input = ConnectionID.ConstructInputID(0, false, ConnectionID.TYPE_DIGITAL, (ushort)(index - 8));
                     }
                     else
                     {   // analog
