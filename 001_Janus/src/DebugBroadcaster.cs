@@ -75,9 +75,11 @@ namespace Janus
 		                        }
 		                        else if (key.ToLower() == "attach")
 		                        {
-		                            _setUnicastAddress(value, true);
-		                            jResponse.Add(new JProperty("attach", value));
-		                            context.Response.StatusCode = 200;
+		                            if (_setUnicastAddress(value, true))
+		                            {
+		                                jResponse.Add(new JProperty("attach", value));
+		                                context.Response.StatusCode = 200;
+		                            }
 		                        }
 		                        else if (key.ToLower() == "remove")
 		                        {
@@ -87,9 +89,13 @@ namespace Janus
 		                        }
 		                        else if (key.ToLower() == "port")
 		                        {
-		                            _setBroadcastPort(int.Parse(value));
-		                            jResponse.Add(new JProperty("port", int.Parse(value))); 
-		                            context.Response.StatusCode = 200;
+		                            int port;
+		                            if (int.TryParse(value, out port))
+		                            {
+		                                _setBroadcastPort(port);
+		                                jResponse.Add(new JProperty("port", port)); 
+		                                context.Response.StatusCode = 200;
+		                            }
 		                        }
 		                    }
 		                }
@@ -121,7 +127,8 @@ namespace Janus
 	            }
 	        }
 
-	        private void _setUnicastAddress(String ipAddress, bool add)
+	        /// <returns>false when the address could not be attached or removed</returns>
+	        private bool _setUnicastAddress(String ipAddress, bool add)
 	        {
 	            using (_clientsLock.Acquire())
 	            {
@@ -132,7 +139,11 @@ namespace Janus
 		                    if (!_udpClients.ContainsKey(ipAddress))
 		                    {
 		                        UDPServer udpClient = new UDPServer(ipAddress, (int)_port, 10000);
-		                        udpClient.EnableUDPServer();
+		                        if (udpClient.EnableUDPServer() != SocketErrorCodes.SOCKET_OK)
+		                        {
+		                            udpClient.Dispose();
+		                            return false;
+		                        }
 		                        _udpClients.Add(ipAddress, udpClient);
 		                    }
 		                }
@@ -149,8 +160,10 @@ namespace Janus
 	                catch (Exception e)
 	                {
 	                    CrestronConsole.PrintLine(String.Format("_setUnicastAddress : Exception - {0}", e.ToString()));
+	                    return false;
 	                }
 	            }
+	            return true;
 	        }
 
 	        private void _setBroadcastPort(int port)

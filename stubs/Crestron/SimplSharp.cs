@@ -43,12 +43,13 @@ namespace Crestron.SimplSharp
 	}
 
 	/// <summary>A re-entrant lock.</summary>
-	public class CCriticalSection
+	public class CCriticalSection : IDisposable
 	{
 		private readonly object _lock = new object();
 
 		public void Enter() { Monitor.Enter(_lock); }
 		public void Leave() { Monitor.Exit(_lock); }
+		public void Dispose() { }
 	}
 
 	public enum eDevicePlatform { Appliance, Server }

@@ -97,6 +97,7 @@ namespace Crestron.SimplSharp.WebScripting
 			Path = request.RawUrl.Split('?')[0]; // as the client sent it, dot segments included
 			Url = request.Url;
 			QueryString = request.QueryString;
+			Headers = request.Headers;
 			ContentLength = (int)request.ContentLength64;
 			var body = new MemoryStream();
 			request.InputStream.CopyTo(body);
@@ -108,6 +109,7 @@ namespace Crestron.SimplSharp.WebScripting
 		public string Path { get; private set; }
 		public Uri Url { get; private set; }
 		public NameValueCollection QueryString { get; private set; }
+		public NameValueCollection Headers { get; private set; }
 		/// <summary>The length of the body, -1 when the request gives none.</summary>
 		public int ContentLength { get; private set; }
 		public Stream InputStream { get; private set; }

@@ -35,7 +35,7 @@ namespace Janus.Tests
 				else if (path == "/digest?page=2" && !ValidDigest(e.Request.Header.GetHeaderValue("Authorization")))
 				{
 					e.Response.Code = 401;
-					e.Response.Header.SetHeaderValue("WWW-Authenticate", "Digest realm=\"janus\", nonce=\"n0nce\", qop=\"auth\"");
+					e.Response.Header.SetHeaderValue("WWW-Authenticate", "Digest realm=\"janus\", nonce=\"n0nce\", qop=\"auth,auth-int\"");
 				}
 				else if (path == "/cookie") e.Response.Header.SetHeaderValue("Set-Cookie", "session_id=abc=123=; Path=/");
 				e.Response.Header.SetHeaderValue("X-Echo", e.Request.Header.GetHeaderValue("X-Test") ?? "");
@@ -69,6 +69,8 @@ namespace Janus.Tests
 			Assert.Equal("PUT /put x", client.PutRequest(Url("/put"), "x"));
 			Assert.Equal("DELETE /delete ", client.DeleteRequest(Url("/delete"), null));
 			lock (_requests) Assert.Equal("application/json", _requests[1].Request.Header.GetHeaderValue("Content-Type"));
+			client.SendData(Encoding.ASCII.GetBytes(Url("/unheard")));          // nobody listens for the reply
+			lock (_requests) Assert.Equal("/unheard", _requests.Last().Request.Path);
 		}
 
 		[Fact]
@@ -231,6 +233,7 @@ namespace Janus.Tests
 					}
 					catch (Exception) { }
 				});
+				new UpnpDiscoverer().StopDiscovery();                             // never started: nothing to stop
 				var discoverer = new UpnpDiscoverer { SearchAddress = "127.0.0.1", SearchPort = ((IPEndPoint)responder.Client.LocalEndPoint).Port };
 				UpnpDevice found = null;
 				discoverer.DeviceDiscovered += (d, device) => found = device;

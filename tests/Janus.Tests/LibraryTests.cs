@@ -299,6 +299,24 @@ namespace Janus.Tests
 			Assert.DoesNotContain("D", Enumerable.Range(0, 6).Select(i => Next(poller)));
 			poller.Clear();
 			Assert.Null(Next(poller));
+
+			foreach (string tag in new[] { "H1", "H2", "H3" })
+				poller.Add(new Janus.MessageHandler.MessageItem(tag), tag, Poller.Poller.PRIORITY_HIGH, Poller.Poller.POLL_REPEAT);
+			Assert.Equal(("H1", "H2"), (Next(poller), Next(poller)));
+			poller.Add(new Janus.MessageHandler.MessageItem("h1"), "H1", Poller.Poller.PRIORITY_HIGH, Poller.Poller.POLL_REPEAT);  // replaced and moved last
+			Assert.Equal(("H3", "H1", "H2"), (Next(poller), Next(poller), Next(poller)));
+		}
+
+		[Fact]
+		public void PollsAllHighAgainAfterItsSinglesAreRetired()
+		{
+			var poller = new Poller.Poller(10, 1, true);
+			poller.Add(new Janus.MessageHandler.MessageItem("s"), "S", Poller.Poller.PRIORITY_HIGH, Poller.Poller.POLL_SINGLE);
+			Assert.Equal("S", poller.GetNextPollMessages().Single().Tag);
+			poller.Add(new Janus.MessageHandler.MessageItem("h"), "H", Poller.Poller.PRIORITY_HIGH, Poller.Poller.POLL_REPEAT);
+			var poll = Task.Run(() => poller.GetNextPollMessages());
+			Assert.True(poll.Wait(2000));
+			Assert.Equal("H", poll.Result.Single().Tag);
 		}
 	}
 
@@ -319,7 +337,7 @@ namespace Janus.Tests
 			using (list.Acquire())
 				Assert.False(ChangesWhileHeld(() => list.Add(4), out task));
 			Assert.True(task.Wait(2000));
-			using (var e = list.GetEnumerator())
+			using (var e = ((IEnumerable<int>)list).GetEnumerator())          // through the interface too
 			{
 				e.MoveNext();
 				Assert.False(ChangesWhileHeld(() => list.RemoveAt(0), out task));
@@ -344,11 +362,24 @@ namespace Janus.Tests
 			}
 			Assert.True(task.Wait(2000));
 			Assert.Equal(new[] { "b" }, dict.Keys.ToArray());
+			Assert.Equal(1, dict.Values.Count);
+			Assert.True(Task.Run(() => dict["c"] = 3).Wait(2000));              // the collections above hold no lock
 		}
 	}
 
 	public class UtilsTests
 	{
+		[Fact]
+		public void XmlElementsInADefaultNamespace()
+		{
+			var root = Janus.Xml.Element.Parse("<root xmlns=\"urn:x\"><item>1</item><item>2</item></root>");
+			Assert.Equal(new[] { "1", "2" }, root.GetElementList("item").Select(e => e.GetValueAsString()));
+			Assert.Empty(root.GetElement("missing").GetElementList("item"));
+			root.SetAttribute("a", "1");
+			root.SetAttribute("a", "2");
+			Assert.Equal("2", root.GetAttribute("a"));
+		}
+
 		[Theory]
 		[InlineData("192.168.0.1", true)]
 		[InlineData("256.1.1.1", false)]

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Janus.Comms;
 using Janus.MessageHandler;
 using Xunit;
@@ -72,6 +73,7 @@ namespace Janus.Tests
 				DELAY_BETWEEN_MESSAGES = delayBetweenMessages;
 				DEFERRED_CONNECT_TIME = 100;
 				PING_TIME_PERIOD = 0;
+				ECHO_CHAR_CONNECTION_TIMEOUT = 20;
 			}
 
 			protected override string OnHandleInput(string inputBuffer, MessageItem lastSent, out bool more, out bool async)
@@ -179,6 +181,49 @@ namespace Janus.Tests
 			port.SimplRxSerialMessage("ok:one\n");
 			Assert.Equal(new[] { "one\n", "two\n" }, sent);
 			Assert.Equal(new[] { "ok:one" }, _handler.Replies);
+
+			port.SimplRxSerialMessage("ok:two\n");
+			_handler.AddMessageSequence(new[] { Msg("b1"), Msg("b2"), Msg("b3") }, "BLOCK");
+			port.SimplRxSerialMessage("ok:b1\n");
+			port.Disconnect();                                                     // the link drops while b2 waits
+			Wait.Until(() => { lock (sent) return sent.Count == 5; });             // reconnected: the block starts again
+			Assert.Equal(new[] { "b1\n", "b2\n", "b1\n" }, sent.Skip(2));
+		}
+
+		[Fact]
+		public void SpacesCharactersWithoutAnEchoAndAPlainHandlerTakesInput()
+		{
+			var sent = new List<string>();
+			var port = new J_SerialPort { SerialTxDelegate = text => { lock (sent) sent.Add(text.ToString()); } };
+			_handler = new LineHandler(0);
+			_handler.Initialize(port, false, true);                               // no echo: the echo timer spaces them
+			_handler.OpenComms();
+			_handler.AddMessage(Msg("ab"));
+			Wait.Until(() => { lock (sent) return sent.Count >= 3; });
+			Thread.Sleep(100);
+			Assert.Equal(new[] { "a", "b", "\n" }, sent);
+
+			var plain = new MessageHandler.MessageHandler();
+			var plainPort = new J_SerialPort();
+			plain.Initialize(plainPort);
+			plain.OpenComms();
+			Assert.True(Task.Run(() => plainPort.SimplRxSerialMessage("unasked\n")).Wait(2000));
+			plain.Dispose();
+		}
+
+		[Fact]
+		public void ConnectToAnotherEndpointMovesTheLink()
+		{
+			var other = new LineServer();
+			var tcp = new TCPSocketClient();
+			tcp.Initialise("127.0.0.1", _server.Port, 4096);
+			tcp.Connect();
+			Wait.Until(() => tcp.IsConnected);
+			tcp.ConnectTo("127.0.0.1", other.Port);
+			Wait.Until(() => other.Connections == 1);
+			Assert.Equal(1, _server.Connections);
+			tcp.Dispose();
+			other.Stop();
 		}
 	}
 }

@@ -48,10 +48,11 @@ namespace Janus.Tests
 			Directory.Delete(_root, true);
 		}
 
-		private (HttpStatusCode, string) Send(string method, string path, string body = null)
+		private (HttpStatusCode, string) Send(string method, string path, string body = null, string origin = null)
 		{
 			var request = new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod(method), path);
 			if (body != null) request.Content = new System.Net.Http.StringContent(body);
+			if (origin != null) request.Headers.Add("Origin", origin);
 			using (var response = _http.SendAsync(request).Result)
 				return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
 		}
@@ -82,6 +83,27 @@ namespace Janus.Tests
 			lock (volumes) Assert.Contains("2:0290=44", volumes);
 			Assert.Equal(2, _manager.GetConnections(1).DigitalOutputs);
 			Assert.Equal(0, _manager.GetConnections(3).AnalogOutputs);
+		}
+
+		[Fact]
+		public void TakesCallsFromPagesOfItsOwnOriginOnly()
+		{
+			Assert.Equal(HttpStatusCode.Forbidden, Send("POST", "api/devices", TwoDevices(), "http://elsewhere.example").Item1);
+			Assert.Equal("[null,null,null,null]", Send("GET", "api/devices").Item2);
+			Assert.Equal((HttpStatusCode.OK, "OK"), Send("POST", "api/devices", TwoDevices(), "http://127.0.0.1:" + CWS_PORT));
+		}
+
+		[Fact]
+		public void ADeviceKeptByALaterPostStillReportsItsConnection()
+		{
+			int port = FreePort();
+			string one = "[{\"id\":1,\"model\":3,\"ipAddress\":\"127.0.0.1\",\"port\":" + port + "},null,null,null]";
+			Send("POST", "api/devices", one);
+			Send("POST", "api/devices", one);                                // the same device: its driver is kept
+			var late = new Device("cm", port);
+			late.Start();
+			try { Wait.Until(() => Send("GET", "api/devices").Item2.Contains("\"connected\":true")); }
+			finally { late.Stop(); }
 		}
 
 		[Theory]

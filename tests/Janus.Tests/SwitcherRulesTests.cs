@@ -41,7 +41,7 @@ namespace Janus.Tests
 			string table = HEADER;
 			for (int i = 1; i <= analogZones; i++) table += "Z" + i + "," + i + ",off,MX1,1" + i + ",0,0,0,0,70,0\r\n";
 			table += "Digital Out A,5,on,DXa,55,-10,10,-1,3,70,0\r\nDigital Out B,6, on ,MX2,66,2,-3,4,0,70,0\r\n";
-			cm.ProcessSystemStatMessage("GLOBAL TEMP: 71 F & GOOD\r\nGLOBAL VOLTAGE: 23 & LOW\r\nGLOBAL PROTECTION: Shutdown\r\n\r\n" + table, null);
+			cm.ProcessSystemStatMessage("GLOBAL TEMP: 71 F & GOOD\r\nGLOBAL VOLTAGE: 23.6 & LOW\r\nGLOBAL PROTECTION: Shutdown\r\n\r\n" + table, null);
 
 			ushort a = cm.DigitalZones[0], b = cm.DigitalZones[1], last = cm.AnalogZones[analogZones - 1];
 			Assert.Equal(analogZones, cm.AnalogZones.Length);
@@ -93,6 +93,13 @@ namespace Janus.Tests
 			handler.SendMessage("BAR?", "T2", (data, msg) => answer = data);
 			port.SimplRxSerialMessage("BAR?\r\n42\r\njanus\r\nxxjanusxx\r\n");
 			Assert.Equal("42\r\n", answer);
+
+			handler.SendMessage("BAZ?", "T3", (data, msg) => answer = data);
+			port.SimplRxSerialMessage("BAZ?\r\n4");                          // a reply in parts asks for one bracket
+			port.SimplRxSerialMessage("3\r\n");
+			Assert.Equal(new[] { "BAZ?\r\n", "janus\r\n" }, sent.GetRange(sent.Count - 2, 2));
+			port.SimplRxSerialMessage("janus\r\nxxjanusxx\r\n");
+			Assert.Equal("43\r\n", answer);
 			handler.Dispose();
 		}
 
@@ -111,6 +118,16 @@ namespace Janus.Tests
 			d.OnCompleteMessageReceived("Z3sourceDXa", null);
 			d.OnCompleteMessageReceived("DXOaoff", null);
 			d.OnCompleteMessageReceived("Z9vol45", null);                   // no such zone: dropped
+			d.OnCompleteMessageReceived("Z3lipsync7", "LIPSYNC_" + z3);
+			Assert.Equal("7", fb["ZoneLipsync" + z3]);
+
+			var port = new J_SerialPort();
+			var handler = new MsgHandlerDirector(d);
+			handler.Initialize(port);
+			handler.OpenComms();
+			port.SimplRxSerialMessage("Z1vol33\r\n");                        // a line that no message asked for
+			Assert.Equal("33", fb["ZoneVolume" + z1]);
+			handler.Dispose();
 			Assert.Equal(("0", "1", "1", "1", "0", "13"), (fb["ZoneMute" + z1], fb["ZoneMute" + z2], fb["ZoneMute" + dx1], fb["ZoneShort" + z2], fb["ZoneLoudness" + z1], fb["ZoneLipsync" + z2]));
 			Assert.Equal(("45", "6", In("DXa").ToString(), "0"), (fb["ZoneVolume" + z3], fb["ZoneBass" + z3], fb["ZoneInput" + z3], fb["ZonePower" + dx1]));
 
@@ -179,9 +196,12 @@ namespace Janus.Tests
 			d.updateVolume(z1, 20);                                               // in the throttle window: held
 			Assert.Equal("40", fb["ZoneVolume" + z1]);
 			fb.WaitFor(("ZoneVolume" + z1, 20));                                  // published by the target timer
+			d.updateVolume(d.AnalogZones[1], 0);                                  // held too, though 0
 			Thread.Sleep(2500);                                                   // the 5 s throttle window closes
 			d.updateVolume(z1, 25);
 			Assert.Equal("25", fb["ZoneVolume" + z1]);
+			fb.WaitFor(("ZoneVolume" + d.AnalogZones[1], 0));
+			Assert.Equal("25", fb["ZoneVolume" + z1]);                            // the target published before is not again
 		}
 
 		[Fact]

@@ -5,6 +5,7 @@ namespace Janus.Comms
     using System.Collections.Generic;
     using System.Linq;
     using System.Text;
+    using System.Text.RegularExpressions;
     using global::Crestron.SimplSharp.Cryptography;
     using Janus.Debug;
     using System.Net;
@@ -192,8 +193,8 @@ namespace Janus.Comms
                                 wwwAuthenticateValue = r.Headers["WWW-Authenticate"];
                             wwwAuthenticateValue = wwwAuthenticateValue.Replace("Digest ", "");
                             // Parse into key=value pairs
-                            var digestValues = wwwAuthenticateValue
-                               .Split(',')      // Split string on ','
+                            var digestValues = Regex
+                               .Split(wwwAuthenticateValue, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)")      // Split string on each ',' outside quotes
                                .Select(value => value.Split(new char[] { '=' }, 2)) // Split on the first '=' to produce key, value pairs
                                .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Replace("\"", "")); // Convert to dictionary
 
@@ -202,7 +203,7 @@ namespace Janus.Comms
                             // Make sure to not send old session cookie with new authentication request
                             SessionId = null;
                             req.Headers.Remove("Cookie");
-                            req.Headers = GenerateDigestHeaders(req, digestValues["realm"], digestValues["nonce"], digestValues["qop"]);
+                            req.Headers = GenerateDigestHeaders(req, digestValues["realm"], digestValues["nonce"], digestValues["qop"].Split(',')[0].Trim()); // the first qop offered
                             Debug("Resending request with authentication");
                             _request = CreateRequest(req);
                             r = _request.send(timeout);
@@ -335,7 +336,7 @@ namespace Janus.Comms
             String url = Encoding.ASCII.GetString(data, 0, data.Length);
 
             string resp = GetRequest(url, null);
-            if (resp != null && resp.Length > 0)
+            if (resp != null && resp.Length > 0 && onReceivedFromNetwork != null)
                 onReceivedFromNetwork(Encoding.ASCII.GetBytes(resp));
         }
         public void SendData(object data)
@@ -349,28 +350,28 @@ namespace Janus.Comms
                     case ("POST"):
                         {
                             string resp = PostRequest(msg.Url, msg.Data, msg.Headers);
-                            if (resp != null && resp.Length > 0)
+                            if (resp != null && resp.Length > 0 && onReceivedFromNetwork != null)
                                 onReceivedFromNetwork(Encoding.ASCII.GetBytes(resp));
                             break;
                         }
                     case ("PUT"):
                         {
                             string resp = PutRequest(msg.Url, msg.Data, msg.Headers);
-                            if (resp != null && resp.Length > 0)
+                            if (resp != null && resp.Length > 0 && onReceivedFromNetwork != null)
                                 onReceivedFromNetwork(Encoding.ASCII.GetBytes(resp));
                             break;
                         }
                     case ("GET"):
                         {
                             string resp = GetRequest(msg.Url, msg.Headers);
-                            if (resp != null && resp.Length > 0)
+                            if (resp != null && resp.Length > 0 && onReceivedFromNetwork != null)
                                 onReceivedFromNetwork(Encoding.ASCII.GetBytes(resp));
                             break;
                         }
                     case ("DELETE"):
                         {
                             string resp = DeleteRequest(msg.Url, msg.Headers);
-                            if (resp != null && resp.Length > 0)
+                            if (resp != null && resp.Length > 0 && onReceivedFromNetwork != null)
                                 onReceivedFromNetwork(Encoding.ASCII.GetBytes(resp));
                             break;
                         }

@@ -212,7 +212,8 @@ namespace Janus.Comms
                 }
 
                 var now = System.DateTime.Now;
-                var d = now.AddSeconds(httpClient.Timeout);
+                // A request with no timeout may run on, so its client is left for Dispose
+                var d = httpClient.TimeoutEnabled && httpClient.Timeout > 0 ? now.AddSeconds(httpClient.Timeout) : DateTime.MaxValue;
                 using(_clientsLock.Acquire()) {
                     foreach (var client in httpClients)
                     {

@@ -179,7 +179,10 @@ namespace Janus.Comms {
 					break;
 				default:
 					skStatus = J_SocketStatus.DISCONNECTED;
-					_client.Dispose();
+					myTCPClient.Dispose();
+					if (_client == myTCPClient) {
+						_client = null; // Connect makes a new client
+					}
 					break;
 			}
 

@@ -78,7 +78,16 @@ namespace Janus.Comms {
 
 			DBG.d( "TCP Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes" );
 
+			if( _client != null && ( host != _host || port != _port ) ) {    // another endpoint needs a client of its own
+				_client.SocketStatusChange -= _onCrestronSocketChange;
+				_client.DisconnectFromServer( );
+				_client.Dispose();
+				_client = null;
+			}
+
 			if( _client == null ) {
+				_host = host;    // Connect reconnects here
+				_port = port;
 				_client = new global::Crestron.SimplSharp.CrestronSockets.TCPClient( host, port, bufferSize );
                 DBG.v($" TCP Connect to: {host}:{port} created new client {Debug.Debug.ObjectID(_client)}");
                 _client.SocketStatusChange += _onCrestronSocketChange;

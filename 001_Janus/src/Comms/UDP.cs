@@ -86,7 +86,9 @@ namespace Janus.Comms {
 		public override void Disconnect() {
 			DBG.d("Disconnecting: " + RemoteAddress + ":" + Port);
 
-			_client.DisableUDPServer();
+			if (_client != null) {
+				_client.DisableUDPServer();
+			}
 
 			Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
 		}

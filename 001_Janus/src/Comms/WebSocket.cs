@@ -186,6 +186,7 @@ namespace Janus.Comms
         public void ConnectTo(String host, int port, int bufferSize, String path)
         {
             Initialise(host, port, path);
+            Connect();
         }
 
 		/// <summary>
@@ -197,6 +198,7 @@ namespace Janus.Comms
 		public void ConnectTo(String host, int port, String path)
         {
 			Initialise(host, port, path);    
+			Connect();
         }
 
 		/// <summary>
@@ -281,6 +283,7 @@ namespace Janus.Comms
 			{
 				Debug.Debug.LogException(e);
 				DBG.e(String.Format("ReceiveCallback Exception : {0}", e.ToString()));				
+				cws.ReceiveAsync(); // the socket stays open, so keep receiving
 				return -1;
 			}
 

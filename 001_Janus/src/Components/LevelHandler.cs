@@ -14,6 +14,7 @@ namespace Janus.Components
 		private float _level;
 		private float _levelTemp;
 		private float? _holdingLevel = null;
+		private Locker _holdingLock = new Locker(); // feedback and the throttle timer's end come on different threads
 		private float _rampDirection;
 		private AsyncTimer levelUpdateTimer;
 		private AsyncTimer levelRampTimer;
@@ -173,20 +174,23 @@ namespace Janus.Components
         public void UpdateLevelToActualValue(float level)
 		{
 			DBG.v(String.Format("UpdateLevelToActualValue : {0}", level));
-			if(UpdateTimeRunning)
-            {
-                _holdingLevel = level;
-				DBG.v(String.Format("UpdateLevelToActualValue : _holdingLevel {0}", _holdingLevel));
-            }
-			else
-            {
-                _level = level;
-				DBG.v(String.Format("UpdateLevelToActualValue : _level {0}", _level));
-				if (onFeedbackLevelChange != null)
-				{
-					onFeedbackLevelChange(level);
-				}
-            }
+			using (_holdingLock.Acquire())
+			{
+				if(UpdateTimeRunning)
+	            {
+	                _holdingLevel = level;
+					DBG.v(String.Format("UpdateLevelToActualValue : _holdingLevel {0}", _holdingLevel));
+	            }
+				else
+	            {
+	                _level = level;
+					DBG.v(String.Format("UpdateLevelToActualValue : _level {0}", _level));
+					if (onFeedbackLevelChange != null)
+					{
+						onFeedbackLevelChange(level);
+					}
+	            }
+			}
 		}
 
 		public void StepUp()
@@ -231,16 +235,19 @@ namespace Janus.Components
 		private void _onlevelUpdateTimer(AsyncTimer firedBy)
 		{
 			DBG.v("_onlevelUpdateTimer - " + UpdateTimeRunning);
-			UpdateTimeRunning = false;
-			if (_holdingLevel != null)
+			using (_holdingLock.Acquire())
 			{
-				_level = (float)_holdingLevel;
+				UpdateTimeRunning = false;
+				if (_holdingLevel != null)
+				{
+					_level = (float)_holdingLevel;
+				}
+				if(onFeedbackLevelChange != null)
+				{
+					onFeedbackLevelChange(_level);
+				}
+				_holdingLevel = null;
 			}
-			if(onFeedbackLevelChange != null)
-			{
-				onFeedbackLevelChange(_level);
-			}
-			_holdingLevel = null;
 		}
 
         private void _onlevelRampTimer(AsyncTimer firedBy)

@@ -116,6 +116,7 @@ namespace Janus.Debug
 		static uint _rollingTraceBlocks = DEFAULT_ROLLING_TRACE_BLOCKS;
 		static List<string>[] _rollingTrace = null;
 		static uint _rtIndex = uint.MaxValue;
+		static Utils.Locker _rollingTraceLock = new Utils.Locker();
 		const uint ROLLING_TRACE_BLOCK_SIZE = 1000;
 		const uint DEFAULT_ROLLING_TRACE_BLOCKS = 50;
 
@@ -205,17 +206,20 @@ namespace Janus.Debug
 			{
 				ConsoleOut(id + msgText);
 			}
-			if (_rollingTrace != null)
+			using(_rollingTraceLock.Acquire()) // the console may turn the trace off meanwhile
 			{
-				_rollingTrace[_rtIndex].Add(id + msgText);
-				if (_rollingTrace[_rtIndex].Count >= ROLLING_TRACE_BLOCK_SIZE)
+				if (_rollingTrace != null)
 				{
-					_rtIndex++;
-					if (_rtIndex >= _rollingTrace.Length)
+					_rollingTrace[_rtIndex].Add(id + msgText);
+					if (_rollingTrace[_rtIndex].Count >= ROLLING_TRACE_BLOCK_SIZE)
 					{
-						_rtIndex = 0;
+						_rtIndex++;
+						if (_rtIndex >= _rollingTrace.Length)
+						{
+							_rtIndex = 0;
+						}
+						_rollingTrace[_rtIndex] = new List<string>();
 					}
-					_rollingTrace[_rtIndex] = new List<string>();
 				}
 			}
 		}
@@ -422,11 +426,15 @@ namespace Janus.Debug
             bool wanted = _anyDebugWanted;
 			if (wanted)
 			{
-				if (!_subsystems.ContainsKey(subsystem))
+				int msglev;
+				using(_subsystemsLock.Acquire()) // other threads add subsystems or replace them all
 				{
-					_initSubsystem(subsystem);
+					if (!_subsystems.ContainsKey(subsystem))
+					{
+						_initSubsystem(subsystem);
+					}
+					msglev = _subsystems[subsystem];
 				}
-				int msglev = _subsystems[subsystem];
 				if (msglev == -1)
 					msglev = (int)_debugLevel;
 				wanted = (msglev >= 0 && level <= msglev);
@@ -776,16 +784,19 @@ namespace Janus.Debug
 		
 		public static void setRollingTrace(bool doRollingTrace)
 		{
-			if (doRollingTrace)
+			using(_rollingTraceLock.Acquire())
 			{
-				_rollingTrace = new List<string>[_rollingTraceBlocks];
-				_rollingTrace[0] = new List<string>();
-				_rtIndex = 0;
-			}
-			else
-			{
-				_rollingTrace = null;
-				_rtIndex = uint.MaxValue;
+				if (doRollingTrace)
+				{
+					_rollingTrace = new List<string>[_rollingTraceBlocks];
+					_rollingTrace[0] = new List<string>();
+					_rtIndex = 0;
+				}
+				else
+				{
+					_rollingTrace = null;
+					_rtIndex = uint.MaxValue;
+				}
 			}
 			_anyDebugWanted = _debugPrint || _rollingTrace != null;
 		}
@@ -853,7 +864,10 @@ namespace Janus.Debug
 		public static void MsgRetried()
 		{
 			DBG.d("Message Retried");
-			_retryDetails[RETRY_COUNT]+=1;
+			using (_retryDetails.Acquire()) // one increment at a time
+			{
+				_retryDetails[RETRY_COUNT]+=1;
+			}
 		}
 
 		const string RETRY_LIMIT_EXCEEDED = "Retry Limit Exceeded";
@@ -861,7 +875,10 @@ namespace Janus.Debug
 		public static void RetryLimitExceeded()
 		{
 			DBG.d(RETRY_LIMIT_EXCEEDED);
-			_retryDetails[RETRY_LIMIT_EXCEEDED] += 1;
+			using (_retryDetails.Acquire())
+			{
+				_retryDetails[RETRY_LIMIT_EXCEEDED] += 1;
+			}
 		}
 
 		public static void PrintRetryDetails()

@@ -81,6 +81,10 @@ namespace Janus.Discovery {
 		public override void StopDiscovery() {
 			DBG.i("Stopping discovery");
 			udp.Disconnect();
+
+			// StartDiscovery adds them again
+			udp.DataRX -= new Comms.Socket.J_SocketRXEventHandler(DataReceive);
+			udp.SocketStatusChange -= new Comms.Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
 		}
 
 		private void MSearch() {
@@ -131,10 +135,10 @@ namespace Janus.Discovery {
 						// http://192.168.0.24:1900/upnp/client/rdr/RenderingControl1.xml"
 						string ip = location.Substring(7);
 
-						if (-1 != ip.IndexOf(":")) {
+						if (-1 != ip.IndexOfAny(new[] { ':', '/' })) {
 
-							// 192.168.0.24:1900/upnp/client/rdr/RenderingControl1.xml
-							ip = ip.Substring(0, ip.IndexOf(":"));
+							// 192.168.0.24:1900/upnp/client/rdr/RenderingControl1.xml, or with no port
+							ip = ip.Substring(0, ip.IndexOfAny(new[] { ':', '/' }));
 
 							string data = null;
 							try {

@@ -146,13 +146,13 @@ namespace Janus.MessageHandler {
 				if (_currentMessage != null) {
 					_currentMessage = null;
 					if (retryLastSent) { //resend the last sent message?
+						int requeued = 0;
 						while (_lstRetry.Count > 0) {
 							MessageItem meta = _lstRetry.First();
 							_lstRetry.RemoveAt(0);
 							try {
 								_messagesLock.Lock();
-								meta.markAsQueued();
-								_lstMessages.Add(meta);
+								RequeueSent(meta, ref requeued);
 							} finally {
 								_messagesLock.Unlock();
 							}
@@ -181,7 +181,7 @@ namespace Janus.MessageHandler {
 				MessageItem sentLastMessage = _currentMessage;
 				bool handled = false;
 				bool exception = false;
-				for (keep = _inputBuffer; keep != null;) {
+				for (keep = _inputBuffer; keep != null && keep.Length > 0;) { // until nothing is left or more is needed
 					bool moreHandled = false;
 					bool actualMoreHandled = false;
 					bool async = false;
@@ -228,6 +228,10 @@ namespace Janus.MessageHandler {
 		}
 
 		private void EchoTimeOut(AsyncTimer firedBy) {
+			if (!_hasSerialEcho) { // no echo comes back: the timer spaces the characters
+				SendNextSpacedChar();
+				return;
+			}
 			StartEchoTimer();
 			byte[] data = ENCODING.GetBytes(_spacedChar.ToString().ToCharArray());
 			_comms.SendData(data);

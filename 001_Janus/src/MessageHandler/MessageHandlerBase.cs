@@ -319,6 +319,18 @@ namespace Janus.MessageHandler {
 			this.OnSendMessageNow(msg);
 		}
 
+		/// Puts a message sent but not answered back in the queue, under the queue lock: the messages of
+		/// a block go first, in their order, so the block stays whole; a single one goes by its priority,
+		/// as AddMessage places it. requeued counts the places taken at the front.
+		protected internal void RequeueSent(MessageItem meta, ref int requeued) {
+			int at = _lstMessages.Count;
+			while (at > requeued && (meta.TagBlock != BlockTagsType.SINGLE || meta.Priority > _lstMessages.ElementAt(at - 1).Priority))
+				--at;
+			meta.markAsQueued();
+			_lstMessages.Insert(at, meta);
+			requeued = at + 1;
+		}
+
 		protected void SetConnectState(int connectState) {
 			DBG.d("SetConnectState: " +connectState);
 			int oldState = _connectState;
@@ -397,6 +409,7 @@ namespace Janus.MessageHandler {
 			DBG.d("Disconnect()");
 			if (_connectState > NOT_CONNECTED) {
 				if ((_connectState >= OPERATIONAL && _currentMessage != null)) { //send pending responses first
+					int requeued = 0;
 					while (_lstRetry.Count > 0) {
 						MessageItem meta = _lstRetry.First();
 						DBG.v(delegate () {
@@ -406,8 +419,7 @@ namespace Janus.MessageHandler {
 						if (!discardRetryQueue) {
 							try {
 								_messagesLock.Lock();
-								meta.markAsQueued();
-								_lstMessages.Add(meta);
+								RequeueSent(meta, ref requeued);
 							} finally {
 								_messagesLock.Unlock();
 							}
@@ -525,7 +537,7 @@ namespace Janus.MessageHandler {
 				DBG.v("Unlocked queue, removed message (" + _lstMessages.Count + " remaining) [" + msgItm.Tag + "]: " + _safeMsg(msgItm.Message));
 			}
 			if (msgItm.Message == null) {
-				this.SendNextMessage();
+				this.SendNextMessage(immediatePoll);
 			} else {
 				this.SendImmediateMessage(msgItm);
 			}

@@ -491,7 +491,7 @@ public class DataStore : IEnumerable<string>, IDisposable
 
     private void _setValue<T>(string name, T value)
     {
-        this._conn[name] = value.ToString();
+        this._conn[name] = value == null ? null : value.ToString();
         this._conn[LAST_UPDATED] = ((int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds)).ToString();
         this._scheduleWrite();
     }

@@ -245,7 +245,8 @@ namespace Janus.Poller
 
 				var item = queue.FindIndex (m => m.Tag == newPollItem.Tag);
 
-				bool isLastItem = data.LastIndex == queue.Count () - 1;
+				// -1 when none is active: the new item then ends the cycle
+				bool isLastItem = data.LastIndex == queue.Count () - 1 || data.LastIndex < 0;
 
 				if(item >= 0)
 				{
@@ -257,6 +258,17 @@ namespace Janus.Poller
 					}
 
 					queue.RemoveAt (item);
+
+					// The items after it move up one, as in Remove
+					if(data.Index >= item && data.Index >= 0)
+					{
+						data.Index--;
+					}
+
+					if(data.LastIndex >= item && data.LastIndex >= 0)
+					{
+						data.LastIndex--;
+					}
 				}
 
 				queue.Add (newPollItem);
@@ -302,23 +314,41 @@ namespace Janus.Poller
 
 		public List<PollMessageItem> GetNextPollMessages ()
 		{
-			var queue = _pollQueue[PRIORITY_HIGH];
-			var pollData = _pollData[PRIORITY_HIGH];
-
-			var priority = _pollQueue[PRIORITY_LOW].Count == 0 || (queue.Count () - pollData.Retired > 0 && _highCount < _weighting) ? PRIORITY_HIGH : PRIORITY_LOW;
-
-			var messages = new List<PollMessageItem> ();
-			var cycleComplete = false;
-
-			queue = _pollQueue[priority];
-			pollData = _pollData[priority];
-
-			if(priority == PRIORITY_HIGH && _pollAllHigh)
+			try
 			{
-				pollData.Index = -1;
-				pollData.DoneAll = false;
+				_pollerLock.Lock(); // Add and Remove change the queues and indices too
+				var queue = _pollQueue[PRIORITY_HIGH];
+				var pollData = _pollData[PRIORITY_HIGH];
 
-				do
+				var priority = _pollQueue[PRIORITY_LOW].Count == 0 || (queue.Count () - pollData.Retired > 0 && _highCount < _weighting) ? PRIORITY_HIGH : PRIORITY_LOW;
+
+				var messages = new List<PollMessageItem> ();
+				var cycleComplete = false;
+
+				queue = _pollQueue[priority];
+				pollData = _pollData[priority];
+
+				if(priority == PRIORITY_HIGH && _pollAllHigh)
+				{
+					pollData.Index = -1;
+					pollData.DoneAll = false;
+
+					do
+					{
+						bool cc;
+						var next = _nextItem (queue, pollData, out cc);
+						if(next != null)
+						{
+							messages.Add (next);
+						}
+
+						cycleComplete = cycleComplete || cc;
+					}
+					while (!pollData.DoneAll && !cycleComplete);
+
+					_highCount++;
+				}
+				else
 				{
 					bool cc;
 					var next = _nextItem (queue, pollData, out cc);
@@ -327,40 +357,30 @@ namespace Janus.Poller
 						messages.Add (next);
 					}
 
-					cycleComplete = cycleComplete || cc;
-				}
-				while (!pollData.DoneAll && !cycleComplete);
+					cycleComplete = cc;
 
-				_highCount++;
+					if(priority == PRIORITY_LOW)
+					{
+						_highCount = 0;
+					}
+					else
+					{
+						_highCount++;
+					}
+				}
+
+				if(cycleComplete)
+				{
+					_pollCycleComplete = true;
+					_weighting = _standardWeighting;
+				}
+
+				return messages;
 			}
-			else
+			finally
 			{
-				bool cc;
-				var next = _nextItem (queue, pollData, out cc);
-				if(next != null)
-				{
-					messages.Add (next);
-				}
-
-				cycleComplete = cc;
-
-				if(priority == PRIORITY_LOW)
-				{
-					_highCount = 0;
-				}
-				else
-				{
-					_highCount++;
-				}
+				_pollerLock.Unlock();
 			}
-
-			if(cycleComplete)
-			{
-				_pollCycleComplete = true;
-				_weighting = _standardWeighting;
-			}
-
-			return messages;
 		}
 
 		// Returns the next polling message, advances the queue index through it's Q, manages

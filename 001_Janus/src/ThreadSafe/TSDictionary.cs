@@ -87,18 +87,16 @@ namespace Janus.ThreadSafe
 
             private TSDictionary<K, V> _dict;
             private Dictionary<K, V>.KeyCollection _wrapped;
-            private IDisposable _locker;
 
+            // A view: each enumerator holds the dictionary's lock while it runs, so nothing is held here
             public TSKeyCollection(TSDictionary<K, V> dictionary)
             {
                 _dict = dictionary;
-                _locker = dictionary.Acquire();
                 _wrapped = ((Dictionary<K, V>)dictionary).Keys;
             }
 
 			public void Dispose()
 			{
-				_locker.Dispose();
 			}
 
             public object SyncRoot
@@ -210,18 +208,16 @@ namespace Janus.ThreadSafe
 
             private TSDictionary<K, V> _dict;
             private Dictionary<K, V>.ValueCollection _wrapped;
-            private IDisposable _locker;
 
+            // A view, as TSKeyCollection
             public TSValueCollection(TSDictionary<K, V> dictionary)
             {
                 _dict = dictionary;
-                _locker = dictionary.Acquire();
                 _wrapped = ((Dictionary<K, V>)dictionary).Values;
             }
 
 			public void Dispose()
 			{
-				_locker.Dispose();
 			}
 
             public object SyncRoot
@@ -413,6 +409,17 @@ namespace Janus.ThreadSafe
         public new TSEnumerator GetEnumerator()
         {
             return new TSEnumerator(this);
+        }
+
+        // A foreach over the interfaces, or an extension method that does one, locks as well
+        IEnumerator<KeyValuePair<K, V>> IEnumerable<KeyValuePair<K, V>>.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         public new bool Remove(K key)

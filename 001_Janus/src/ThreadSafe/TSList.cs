@@ -6,7 +6,7 @@ using Janus.Utils;
 
 namespace Janus.ThreadSafe
 {
-	public class TSList<T> : List<T>
+	public class TSList<T> : List<T>, IEnumerable<T>
 	{
 		#region Nested classes
 
@@ -383,6 +383,17 @@ namespace Janus.ThreadSafe
 		public new TSEnumerator GetEnumerator ()
 		{
 			return new TSEnumerator (this);
+		}
+
+		// A foreach over the interfaces, or an extension method that does one, locks as well
+		IEnumerator<T> IEnumerable<T>.GetEnumerator ()
+		{
+			return GetEnumerator ();
+		}
+
+		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator ()
+		{
+			return GetEnumerator ();
 		}
 		#endregion
 

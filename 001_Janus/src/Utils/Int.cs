@@ -5,7 +5,7 @@ namespace Janus.Utils
 	{
 		public static Nullable<int> ParseOrNull(string value){
 			Nullable<long> lvalue = Long.ParseOrNull(value);
-			if(!lvalue.HasValue){
+			if(!lvalue.HasValue || lvalue < int.MinValue || lvalue > int.MaxValue){
 				return null;
 			}
 			return (int)lvalue;

@@ -21,7 +21,7 @@ namespace Janus.Utils {
 				result = string.Format( "{0:D}:{1:D2}", time.Minutes, time.Seconds );
 			}
 			else {
-				result = string.Format( "{0:D}:{1:D2}:{2:D2}", time.Hours, time.Minutes, time.Seconds );
+				result = string.Format( "{0:D}:{1:D2}:{2:D2}", (int)time.TotalHours, time.Minutes, time.Seconds );
 			}
 
 			return result;

@@ -40,7 +40,7 @@ namespace Janus.Utils
 					results.Add(Int32.Parse(text));
 			}
 
-			if( results.Count > 2 ) 
+			if( results.Count > 1 ) 
 				results = results.Distinct().ToList();
 			
 			return results;

@@ -24,6 +24,10 @@ namespace Janus.Utils
 		{
 			if (!this._disposed)
 			{
+				if (disposing)
+				{
+					_lock.Dispose();
+				}
 				this._disposed = true;
 			}
 		}

@@ -5,7 +5,7 @@ namespace Janus.Utils
 	{
 		public static Nullable<ushort> ParseOrNull(string value){
 			Nullable<long> lvalue = Long.ParseOrNull(value);
-			if(!lvalue.HasValue){
+			if(!lvalue.HasValue || lvalue < ushort.MinValue || lvalue > ushort.MaxValue){
 				return null;
 			}
 			return (ushort)lvalue;

@@ -127,12 +127,19 @@ namespace Janus.Xml
         /// <returns></returns>
         public List<Element> GetElementList(string name)
         {
-            return this._element.Elements(name).Select(xElement => new Element(xElement)).ToList();
+            if (this.IsNull())
+                return new List<Element>();
+
+            // Named in the default namespace, as GetElement does
+            return this._element.Elements(this._element.GetDefaultNamespace() + name).Select(xElement => new Element(xElement)).ToList();
         }
 
         // Get a list of all child elements
         public List<Element> GetElementList()
         {
+            if (this.IsNull())
+                return new List<Element>();
+
             return this._element.Elements().Select(xElement => new Element(xElement)).ToList();
         }
 
@@ -331,8 +338,7 @@ namespace Janus.Xml
 		{
             if (!IsNull())
             {
-                XAttribute newAttribute = new XAttribute(key, value);
-                this._element.Add(newAttribute);
+                this._element.SetAttributeValue(key, value); // adds it, or replaces the value it has
             }
 		}
 

@@ -91,9 +91,9 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 				{
 					switch(match.Groups[1].Value)
 					{
-						case "NX" : inputID = (ushort)(MASK_VALID|TYPE_ANALOG|(ushort.Parse(match.Groups[2].Value) - 1));
+						case "NX" : inputID = ConstructInputID(0, false, TYPE_ANALOG, (ushort)(ushort.Parse(match.Groups[2].Value) - 1));
 							break;
-						case "MX" : inputID = (ushort)(MASK_VALID|TYPE_ANALOG|MASK_STEREO|(ushort.Parse(match.Groups[2].Value) - 1));
+						case "MX" : inputID = ConstructInputID(0, true, TYPE_ANALOG, (ushort)(ushort.Parse(match.Groups[2].Value) - 1));
 							break;
 						case "DX" : // Talvitra Inputs
 							if(Char.IsDigit(match.Groups[2].Value[0]))
@@ -146,11 +146,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 
 							if(match.Groups[3].Value == "CM")
 							{
-								inputID = (ushort)(MASK_VALID|TYPE_DANTE|((inputID << 8) | ((ushort.Parse(match.Groups[4].Value) & 0xFF) - 1)));
+								inputID = ConstructInputID((byte)inputID, false, TYPE_DANTE, (ushort)(ushort.Parse(match.Groups[4].Value) - 1));
 							}
 							else if(match.Groups[3].Value == "CS")
 							{
-								inputID = (ushort)(MASK_VALID|TYPE_DANTE|MASK_STEREO|((inputID << 8) | ((ushort.Parse(match.Groups[4].Value) & 0xFF) - 1)));
+								inputID = ConstructInputID((byte)inputID, true, TYPE_DANTE, (ushort)(ushort.Parse(match.Groups[4].Value) - 1));
 							}
 							else
 							{

@@ -13,6 +13,9 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 			get { return (ResponseHandler == null) ? false : true; }
 		}
 
+		/// <summary>Set once the end bracket is sent for this message, whatever parts its response comes in</summary>
+		public bool BracketSent;
+
 		public System.Action<string, MsgItemCM> ResponseCM
 		{
 			get { return ResponseHandler as System.Action<string, MsgItemCM>; }
@@ -85,6 +88,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             if (_pollTimer != null)
             {
                 _pollTimer.Stop();
+                _pollTimer.Dispose();
             }
 
             _pollTimer = new AsyncTimer("Poll");
@@ -101,6 +105,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 			if (_pollTimer != null)
 			{
                 _pollTimer.Stop();
+                _pollTimer.Dispose();
                 _pollTimer = null;
 			}
 			_parent.MessageSendHeartbeat();
@@ -126,7 +131,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 			}
 			else if (inputBuffer.Length > 0 && lastSentCM.BracketNeeded && inputBuffer.IndexOf(END_BRACKET_RESPONSE) == -1)
 			{
-				SendToNetwork(END_BRACKET);
+				if (!lastSentCM.BracketSent)
+				{
+					lastSentCM.BracketSent = true;
+					SendToNetwork(END_BRACKET);
+				}
 				inputBuffer = null;
 			}
 			else

@@ -102,7 +102,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             int index = inputBuffer.IndexOf(outRespData);
             if(index != -1)
             {
-                inputBuffer = inputBuffer.Remove(0, outRespData.Length);
+                inputBuffer = inputBuffer.Remove(index, outRespData.Length);
             }
 
             int shortMessage = inputBuffer.IndexOf("\r\n\r\n");
@@ -121,7 +121,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                     int endOfCommand = inputBuffer.IndexOf("\r\n");
                     string returnData = inputBuffer.Substring(0, endOfCommand);
 
-                    _parent.OnCompleteMessageReceived(returnData, lastSent.Tag);
+                    _parent.OnCompleteMessageReceived(returnData, async ? "" : lastSent.Tag);
 
                     inputBuffer = inputBuffer.Remove(0, endOfCommand+2);
 

@@ -443,9 +443,10 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             }
 
 
-            // Needs whole digits directly followed by " & " after the label. Group 1 goes to
-            // VoltageDelegate as a number and group 2 to VoltageStatusDelegate as text.
-            string voltRegex = @"GLOBAL VOLTAGE: (\d+) & (\w+)";
+            // Needs digits, with an optional fraction that is dropped, followed by " & " after the
+            // label. Group 1 goes to VoltageDelegate as a number and group 2 to
+            // VoltageStatusDelegate as text.
+            string voltRegex = @"GLOBAL VOLTAGE: (\d+)(?:\.\d+)? & (\w+)";
             match = Regex.Match(info, voltRegex, RegexOptions.IgnoreCase);
             if (match.Success)
             {
@@ -750,6 +751,14 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             _serialPort = new J_SerialPort();
             _serialPort.SerialTxDelegate = this.serialOut;
             DBG.i("Serial connection created");
+
+            // As in StartComms, the previous handler is unhooked, closed and disposed first.
+            if (this._msgHandler != null)
+            {
+                this._msgHandler.onConnectStateChanged -= this.ConnectionStateChanged;
+                this._msgHandler.CloseComms();
+                this._msgHandler.Dispose();
+            }
 
             this._msgHandler = new MsgHandlerCM(this);
 			this._msgHandler.onConnectStateChanged += ConnectionStateChanged;
@@ -1343,9 +1352,10 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 DBG.v("match :: " + match.Groups[1].Value);
                 ushort zone = UInt16.Parse(match.Groups[1].Value);
                 // After line breaks are removed, only the exact reply "0" means unmuted; anything
-                // else, including an empty reply, reports muted. _muteFeedback is not changed
-                // here.
+                // else, including an empty reply, reports muted. _muteFeedback keeps it for
+                // ZoneMuteToggle.
                 ushort mute = (data == "0") ? (ushort)0 : (ushort)1;
+                this._muteFeedback[this.OutputToIndex(zone)] = mute;
                 DBG.v("Mute :: " + zone + " " + mute);
                 if (ZoneMuteDelegate != null)
                 {

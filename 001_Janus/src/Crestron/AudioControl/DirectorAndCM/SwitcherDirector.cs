@@ -9,6 +9,7 @@
  * toggles, steps and paired throttle/target timers work from the last known values.
  */
 using System;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 using Crestron.SimplSharp;
@@ -152,16 +153,16 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         /// Latest volume the device reported during a throttle window, per zone index.
         /// _onTargetVolumeTimer publishes these values.
         /// </summary>
-        private int[] _zoneTargetVolume = new int[16];
+        private int[] _zoneTargetVolume = Enumerable.Repeat(-1, 16).ToArray(); // -1: no target held
         private int[] _zoneBass = new int[16];
-        private int[] _zoneTargetBass = new int[16];
+        private int[] _zoneTargetBass = Enumerable.Repeat(-1, 16).ToArray(); // -1: no target held
         private int[] _zoneTreble = new int[16];
-        private int[] _zoneTargetTreble = new int[16];
+        private int[] _zoneTargetTreble = Enumerable.Repeat(-1, 16).ToArray(); // -1: no target held
         /// <summary>
         /// Current lipsync per zone index. ZoneSetLipsyncStep steps from this value.
         /// </summary>
         private int[] _zoneLipsync = new int[16];
-        private int[] _zoneTargetLipsync = new int[16];
+        private int[] _zoneTargetLipsync = Enumerable.Repeat(-1, 16).ToArray(); // -1: no target held
         /// <summary>
         /// Last mute state per zone index. ZoneMuteToggle reads it to choose the opposite state.
         /// </summary>
@@ -807,8 +808,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                             updateTreble(zone, (ushort)(paramNumeric + 10));
                         }
                         break;
-                    // Any other command word, lipsync included, is only logged when it matches the
-                    // zone pattern.
+                    // The lipsync value follows the command word, as in Z1lipsync13.
+                    case "lipsync":
+                        _processLipsync(data, "LIPSYNC_" + zone);
+                        break;
+                    // Any other command word is only logged when it matches the zone pattern.
                     default:
                         DBG.v("RX CMD : Not Processed : " + cmd);
                         DBG.v("RX String : Not Processed : " + data);
@@ -960,7 +964,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             }
 
             // Global Voltage
-            string voltageRegExp = @"GLOBAL VOLTAGE: (\d+) & (\w+)";
+            string voltageRegExp = @"GLOBAL VOLTAGE: (\d+)(?:\.\d+)? & (\w+)"; // a fraction is dropped
             // Same search shape for voltage, reusing rx and match.
             rx = new Regex(voltageRegExp, RegexOptions.Singleline);
             match = rx.Match(info);
@@ -1819,14 +1823,15 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 
         void _onTargetVolumeTimer(AsyncTimer firedBy)
         {
-            // Publishes every slot holding a nonzero target. Zero slots are skipped, so a held
-            // target of 0 never reaches feedback. Targets are not cleared after publishing.
+            // Publishes every slot holding a target, 0 included, and clears it, so each held
+            // target reaches feedback once.
             for (ushort i = 0; i < _zoneTargetVolume.Length; i++)
             {
-                if (_zoneTargetVolume[i] > 0)
+                if (_zoneTargetVolume[i] >= 0)
                 {
                     updateVolumeFb(IndexToOutput(i), (ushort)_zoneTargetVolume[i]);
                     _zoneVolume[i] = _zoneTargetVolume[i];
+                    _zoneTargetVolume[i] = -1;
                 }
             }
         }
@@ -1836,10 +1841,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // Same publishing pass for bass targets, on the 0..20 scale.
             for (ushort i = 0; i < _zoneTargetBass.Length; i++)
             {
-                if (_zoneTargetBass[i] > 0)
+                if (_zoneTargetBass[i] >= 0)
                 {
                     updateBassFb(IndexToOutput(i), (ushort)_zoneTargetBass[i]);
                     _zoneBass[i] = _zoneTargetBass[i];
+                    _zoneTargetBass[i] = -1;
                 }
             }
         }
@@ -1849,10 +1855,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // Same publishing pass for treble targets.
             for (ushort i = 0; i < _zoneTargetTreble.Length; i++)
             {
-                if (_zoneTargetTreble[i] > 0)
+                if (_zoneTargetTreble[i] >= 0)
                 {
                     updateTrebleFb(IndexToOutput(i), (ushort)_zoneTargetTreble[i]);
                     _zoneTreble[i] = _zoneTargetTreble[i];
+                    _zoneTargetTreble[i] = -1;
                 }
             }
         }
@@ -1862,10 +1869,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // Same publishing pass for lipsync targets.
             for (ushort i = 0; i < _zoneTargetLipsync.Length; i++)
             {
-                if (_zoneTargetLipsync[i] > 0)
+                if (_zoneTargetLipsync[i] >= 0)
                 {
                     updateLipsyncFb(IndexToOutput(i), (ushort)_zoneTargetLipsync[i]);
                     _zoneLipsync[i] = _zoneTargetLipsync[i];
+                    _zoneTargetLipsync[i] = -1;
                 }
             }
         }

@@ -335,7 +335,14 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 			try
 			{
 				DBG.d("Switcher Manager Handling : " + context.Request.Path);
-				context.Response.Headers.Add("Access-Control-Allow-Origin", "*");  // DEBUG
+				// Only pages of this server's own origin may call it; a browser sends others' origin
+				var origin = context.Request.Headers["Origin"];
+				if (origin != null && origin != context.Request.Url.GetLeftPart(UriPartial.Authority))
+				{
+					DBG.w("SwitcherManager, request from another origin refused: " + origin);
+					_writeContextResponse(context, 403, "Forbidden");
+					return;
+				}
 
 				var pathPos = context.Request.Path.IndexOf(_cwsPath);
 				var path = pathPos < 0 ? context.Request.Path : context.Request.Path.Remove(pathPos, _cwsPath.Length);
@@ -379,6 +386,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 			catch (Exception e)
 			{
 				DBG.e("CWS request triggered exception: " + e + ": " + e.StackTrace);
+				_writeContextResponse(context, 500, "Internal Server Error");
 			}
 		}
 		#endregion
@@ -432,7 +440,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 							else if(newDevices[i].Equals(_devices[i]))
 							{
 								// Unchanged device, use previous connection state
-								newDevices[i].connected = _devices[i].connected;
+								newDevices[i] = _devices[i]; // its driver keeps updating this object
 								DBG.v("Device " + i + " is unchanged; connected = " + _devices[i].connected);
 							}
 							else
