@@ -38,7 +38,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
     {
         protected static readonly Debug.Debug DBG = Debug.Debug.DBG;
 
-        private const ushort FIRST_DIGITAL_ZONE = 9;
+        private const ushort FIRST_DIGITAL_INPUT = 9;
 
         private SwitcherDirector _instance;
         protected SwitcherDirector.DirectorModels _model;
@@ -100,7 +100,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                         }
                         else if (inputType == "Digital ")
                         {
-                            inputId = ConnectionID.ConstructInputID(0, true, 32, (ushort)(inputNum - FIRST_DIGITAL_ZONE));
+                            inputId = ConnectionID.ConstructInputID(0, true, 32, (ushort)(inputNum - FIRST_DIGITAL_INPUT));
                         }
                         else if (inputType == "Local ")
                         {

@@ -729,10 +729,10 @@ namespace Janus.Debug
 
 		static void _initSubsystem(string subsystem)
 		{
-			bool isOnJanus;
+			bool retry;
 			do
 			{
-				isOnJanus = false;
+				retry = false;
 				try
 				{
 					int val = -2;
@@ -747,15 +747,15 @@ namespace Janus.Debug
 					{
 						_subsystems[subsystem] = val;
 					}
-					isOnJanus = !_subsystems.ContainsKey(subsystem);
+					retry = !_subsystems.ContainsKey(subsystem);
 				}
 				catch (Exception ex)
 				{
 					Debug.LogException(ex);
-					isOnJanus = true;
+					retry = true;
 				}
 			}
-			while(isOnJanus);
+			while(retry);
 		}
 
         /*

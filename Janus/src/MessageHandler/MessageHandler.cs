@@ -98,8 +98,8 @@ namespace Janus.MessageHandler {
 				_comms.SendData((byte[])msg.Message);
 			} else if (msg.Message is HTTPMsg) {
 				DBG.d("COMMS > Use of MessageHandler for HTTP[S] is deprecated", "COMMS");
-				ExtendedCommsInterface ccmgHTTP = _comms as ExtendedCommsInterface;
-				ccmgHTTP.SendData(msg.Message);
+				ExtendedCommsInterface httpComms = _comms as ExtendedCommsInterface;
+				httpComms.SendData(msg.Message);
 			} else {
 				byte[] data;
 				if (!_characterSpacing) {

@@ -46,7 +46,7 @@ public class DataStore : IEnumerable<string>, IDisposable
 
     private string _persistFile;
     private readonly AsyncTimer _writeTimer = new AsyncTimer("DataStore");
-    private readonly TSDictionary<string, string> _conn = new TSDictionary<string, string>();
+    private readonly TSDictionary<string, string> _values = new TSDictionary<string, string>();
     private LockData _lockData;
 
     /// <summary>
@@ -132,11 +132,11 @@ public class DataStore : IEnumerable<string>, IDisposable
                 try
                 {
                     JObject jo = JObject.Parse(sr.ReadToEnd());
-                    using (this._conn.Acquire())
+                    using (this._values.Acquire())
                     {
                         foreach (var kv in jo)
                         {
-                            this._conn.Add(kv.Key, kv.Value.Value<string>());
+                            this._values.Add(kv.Key, kv.Value.Value<string>());
                         }
                     }
                 }
@@ -271,10 +271,10 @@ public class DataStore : IEnumerable<string>, IDisposable
         /// <summary>
         /// Constructor sets the current position (to be initialized).
         /// </summary>
-        /// <param name="conn"> The query of the iterator operation.</param>
-        internal DSEnumerator(TSDictionary<string, string> conn)
+        /// <param name="values"> The stored values to enumerate.</param>
+        internal DSEnumerator(TSDictionary<string, string> values)
         {
-            using (var keys = conn.Keys) // the enumerator holds the store's lock itself, until disposed
+            using (var keys = values.Keys) // the enumerator holds the store's lock itself, until disposed
             {
                 this._reader = keys.GetEnumerator();
             }
@@ -326,7 +326,7 @@ public class DataStore : IEnumerable<string>, IDisposable
     /// <returns> The Enumerator object. </returns>
     public IEnumerator<string> GetEnumerator()
     {
-        return new DSEnumerator(this._conn);
+        return new DSEnumerator(this._values);
     }
 
     IEnumerator IEnumerable.GetEnumerator()
@@ -340,10 +340,10 @@ public class DataStore : IEnumerable<string>, IDisposable
     /// <returns> True if the data was deleted.</returns>
     public bool DeleteAll()
     {
-        bool result = this._conn.Count > 0;
-        using (this._conn.Acquire())
+        bool result = this._values.Count > 0;
+        using (this._values.Acquire())
         {
-            this._conn.Clear();
+            this._values.Clear();
         }
 
         if (result)
@@ -362,12 +362,12 @@ public class DataStore : IEnumerable<string>, IDisposable
     public bool DeleteValue(string name)
     {
         bool result;
-        using (this._conn.Acquire())
+        using (this._values.Acquire())
         {
-            result = this._conn.ContainsKey(name);
+            result = this._values.ContainsKey(name);
             if (result)
             {
-                this._conn.Remove(name);
+                this._values.Remove(name);
             }
         }
 
@@ -381,16 +381,16 @@ public class DataStore : IEnumerable<string>, IDisposable
 
     private bool _getValue<T>(string name, ref T value, _ParseValue<T> parser)
     {
-        using (this._conn.Acquire())
+        using (this._values.Acquire())
         {
-            if (!this._conn.ContainsKey(name))
+            if (!this._values.ContainsKey(name))
             {
                 return false;
             }
 
             try
             {
-                value = parser(this._conn[name]);
+                value = parser(this._values[name]);
                 return true;
             }
             catch (Exception)
@@ -491,8 +491,8 @@ public class DataStore : IEnumerable<string>, IDisposable
 
     private void _setValue<T>(string name, T value)
     {
-        this._conn[name] = value == null ? null : value.ToString();
-        this._conn[LAST_UPDATED] = ((int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds)).ToString();
+        this._values[name] = value == null ? null : value.ToString();
+        this._values[LAST_UPDATED] = ((int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds)).ToString();
         this._scheduleWrite();
     }
 
@@ -514,9 +514,9 @@ public class DataStore : IEnumerable<string>, IDisposable
         var jo = new JObject();
 
         DBG.d("Persistent write locking data");
-        using (this._conn.Acquire())
+        using (this._values.Acquire())
         {
-            foreach (var kv in this._conn)
+            foreach (var kv in this._values)
             {
                 jo[kv.Key] = kv.Value;
             }

@@ -12,7 +12,7 @@ namespace Janus.ThreadSafe
 
 		public struct TSEnumerator : IEnumerator<T>
 		{
-			#region Themethods
+			#region Methods
 
 			public TSEnumerator (TSList<T> list)
 			{

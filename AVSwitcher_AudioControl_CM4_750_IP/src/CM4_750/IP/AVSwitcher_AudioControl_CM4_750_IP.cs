@@ -13,7 +13,7 @@ namespace Janus.Crestron.AudioControl.CM4_750.IP
     {
         private readonly string _deviceId;
         private readonly string _name;
-        private readonly string _infomation;
+        private readonly string _information;
 
         /// <summary>
         /// Default constructor is required for the RAD
@@ -24,7 +24,7 @@ namespace Janus.Crestron.AudioControl.CM4_750.IP
         {
             _deviceId = id;
             _name = name;
-            _infomation = information;
+            _information = information;
         }
     }
 }

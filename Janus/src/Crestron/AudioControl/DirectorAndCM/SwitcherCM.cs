@@ -549,22 +549,22 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 bassValue = bassValue + bassOffset;
                 this._zoneBass[i - 1].UpdateLevelToActualValue(bassValue);
 
-                bass = zones[numFields * zIndex + (int)CSVMap.TREBLE];
-                DBG.v("treble: " + bass);
+                string treble = zones[numFields * zIndex + (int)CSVMap.TREBLE];
+                DBG.v("treble: " + treble);
                 // offset -10
                 const ushort trebleOffset = 10;
                 // Same shift as bass: a reported "3" becomes a handler level of 13.
-                int trebleValue = int.Parse(bass);
+                int trebleValue = int.Parse(treble);
                 trebleValue = trebleValue + trebleOffset;
                 this._zoneTreble[i - 1].UpdateLevelToActualValue(trebleValue);
 
-                bass = zones[numFields * zIndex + (int)CSVMap.EQ];
-                DBG.v("eq: " + bass);
+                string eq = zones[numFields * zIndex + (int)CSVMap.EQ];
+                DBG.v("eq: " + eq);
                 // Takes the signed number at the end of the EQ column. A negative value is
                 // reported as 7, anything else is increased by one. For example, "2" is reported
                 // as 3 and "-1" as 7.
                 string eqRegex = @"(-?\d+)$";
-                Match match = Regex.Match(bass, eqRegex, RegexOptions.IgnoreCase);
+                Match match = Regex.Match(eq, eqRegex, RegexOptions.IgnoreCase);
                 if (match.Success)
                 {
                     DBG.v("match :: " + match.Groups[1].Value);
@@ -577,9 +577,9 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                     }
                 }
 
-                bass = zones[numFields * zIndex + (int)CSVMap.GROUP];
-                DBG.v("group: " + bass);
-                ushort groupValue = ushort.Parse(bass);
+                string group = zones[numFields * zIndex + (int)CSVMap.GROUP];
+                DBG.v("group: " + group);
+                ushort groupValue = ushort.Parse(group);
                 // Group feedback is sent only for analog zones, but the value is stored for every
                 // zone so that group-level feedback can reach digital members too.
                 if (ZoneGroupDelegate != null && ConnectionID.IsAnalogID(zone))

@@ -47,7 +47,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         /// replaces it with a fresh one on every call, so nothing should hold on to an old
         /// instance.
         /// </summary>
-        private MsgHandlerDirector _msgHandlerNew;
+        private MsgHandlerDirector _msgHandler;
 
         // Internal variables, to hold user settings.
         private string _ipAddress;
@@ -307,14 +307,14 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             if (!_disposed)
             {
                 // Dispose managed resources.
-                if (_msgHandlerNew != null)
+                if (_msgHandler != null)
                 {
                     // Unsubscribes before closing, so the close cannot raise a connection change
                     // back into this object.
-                    _msgHandlerNew.onConnectStateChanged -= new MessageHandlerBase.ConnectStateChangedEventHandler(ConnectionStateChanged);
+                    _msgHandler.onConnectStateChanged -= new MessageHandlerBase.ConnectStateChangedEventHandler(ConnectionStateChanged);
 
-                    _msgHandlerNew.CloseComms();
-                    _msgHandlerNew.Dispose();
+                    _msgHandler.CloseComms();
+                    _msgHandler.Dispose();
                 }
                 // Each timer is disposed separately. The null checks cover a failed construction
                 // part way through.
@@ -336,7 +336,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         /// </summary>
         public SwitcherDirector()
         {
-            _msgHandlerNew = new MsgHandlerDirector(this);
+            _msgHandler = new MsgHandlerDirector(this);
 
             _targetVolumeTimer = new AsyncTimer("targetVolumeTimer");
             _throttleVolumeTimer = new AsyncTimer("throttleVolumeTimer");
@@ -543,22 +543,22 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 
 
             // Apparently old connection can be concurrently reset, and so be prevented from disposing.
-            if (_msgHandlerNew != null)
+            if (_msgHandler != null)
             {
                 // Unsubscribed first, so the old handler cannot report connection changes after it
                 // has been replaced.
-                _msgHandlerNew.onConnectStateChanged -= new MessageHandlerBase.ConnectStateChangedEventHandler(ConnectionStateChanged);
-                _msgHandlerNew.Dispose();
+                _msgHandler.onConnectStateChanged -= new MessageHandlerBase.ConnectStateChangedEventHandler(ConnectionStateChanged);
+                _msgHandler.Dispose();
             }
 
-            _msgHandlerNew = new MsgHandlerDirector(this);
-            _msgHandlerNew.onConnectStateChanged += new MessageHandlerBase.ConnectStateChangedEventHandler(ConnectionStateChanged);
+            _msgHandler = new MsgHandlerDirector(this);
+            _msgHandler.onConnectStateChanged += new MessageHandlerBase.ConnectStateChangedEventHandler(ConnectionStateChanged);
             // A setting of 2, for example, is passed on as 120000.
-            _msgHandlerNew.PollTime = (_pollTime * 60000);
+            _msgHandler.PollTime = (_pollTime * 60000);
 
             // The new handler is given its socket before OpenComms is called.
-            _msgHandlerNew.Initialize(sockClient);
-            _msgHandlerNew.OpenComms();
+            _msgHandler.Initialize(sockClient);
+            _msgHandler.OpenComms();
 
             // Rebinds every timer to the same callback the constructor set.
             _targetVolumeTimer.Callback = _onTargetVolumeTimer;
@@ -652,7 +652,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // handler. Tags such as POLL_MUTE or LOUDNESS_ plus an output ID are what the reply
             // routing compares against.
             DBG.d("sendtoQueue " + cmd);
-            _msgHandlerNew.AddMessage(new MessageItem(cmd + "\r", tag, 10000, 3));
+            _msgHandler.AddMessage(new MessageItem(cmd + "\r", tag, 10000, 3));
         }
 
         #endregion
@@ -1725,17 +1725,17 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // An invalid ID is returned unchanged.
             if (ConnectionID.IsValidID(input))
             {
-                byte idFromID = ConnectionID.DanteDeviceFromID(input);
+                byte deviceID = ConnectionID.DanteDeviceFromID(input);
                 ushort val = ConnectionID.IndexFromID(input);
                 ushort type = ConnectionID.IDType(input);
 
                 // Local analog or DAD
                 // Rewrite IDs that contain 0 for consistency, so rest of code doesn't have to deal with multiple IDs.
-                if (idFromID == 0 || (DanteInfo != null && idFromID == DanteInfo.id))
+                if (deviceID == 0 || (DanteInfo != null && deviceID == DanteInfo.id))
                 {
                     // Rebuilds the ID from its own parts, so different encodings of the same local
                     // source end up as one ID.
-                    input = ConnectionID.ConstructInputID(idFromID, true, type, val);
+                    input = ConnectionID.ConstructInputID(deviceID, true, type, val);
                 }
                 // Remote source that's a receiver (if ID library is working correctly, this should be the only remote type allowed
                 // through the initial validity check in ZoneSetAudioInput().
@@ -1743,7 +1743,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 {
                     // Halves the index of a mono remote receiver, so 2 and 3 both become 1 and 0
                     // and 1 become 0. Stereo IDs are left alone.
-                    input = ConnectionID.ConstructInputID(idFromID, true, type, (ushort)(val / 2));
+                    input = ConnectionID.ConstructInputID(deviceID, true, type, (ushort)(val / 2));
                 }
             }
             // Other remote types pass through unchanged.
@@ -1754,10 +1754,10 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         // If it's this device's 1st pair, it just returns the local index.
         public ushort DanteToLocalSource(ushort input)
         {
-            byte idFromID = ConnectionID.DanteDeviceFromID(input);
+            byte deviceID = ConnectionID.DanteDeviceFromID(input);
             // Only a stereo Dante ID from this unit maps to the local analog ID with the same
             // index. Anything else, including any ID while DanteInfo is null, gives 0.
-            if (DanteInfo == null || idFromID != DanteInfo.id || !ConnectionID.IsDanteID(input) || !ConnectionID.IsStereoID(input))
+            if (DanteInfo == null || deviceID != DanteInfo.id || !ConnectionID.IsDanteID(input) || !ConnectionID.IsStereoID(input))
             {
                 input = 0;
             }
