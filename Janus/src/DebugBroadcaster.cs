@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Crestron.SimplSharp;
@@ -122,7 +121,7 @@ namespace Janus
 	        {
 	            if (ConsoleCommand != null && !String.IsNullOrEmpty(consoleCommand))
 	            {
-	                String[] parameters = (consoleCommand as String).ToString().Split(' ');
+	                String[] parameters = consoleCommand.Split(' ');
 	                ConsoleCommand(this, new DebugConsoleCommand(parameters));
 	            }
 	        }
@@ -138,7 +137,7 @@ namespace Janus
 		                {
 		                    if (!_udpClients.ContainsKey(ipAddress))
 		                    {
-		                        UDPServer udpClient = new UDPServer(ipAddress, (int)_port, 10000);
+		                        UDPServer udpClient = new UDPServer(ipAddress, _port, 10000);
 		                        if (udpClient.EnableUDPServer() != SocketErrorCodes.SOCKET_OK)
 		                        {
 		                            udpClient.Dispose();
@@ -178,7 +177,7 @@ namespace Janus
 		                {
 		                    _udpClients[key].DisableUDPServer();
 		                    _udpClients[key].Dispose();
-		                    _udpClients[key] = new UDPServer(key, (int) _port, 30000);
+		                    _udpClients[key] = new UDPServer(key, _port, 30000);
 		                    _udpClients[key].EnableUDPServer();
 		                }
 		            }

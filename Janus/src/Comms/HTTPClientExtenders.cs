@@ -230,7 +230,7 @@ namespace Janus.Comms
                 }
                 catch (CrestronSimplSharpNetHTTP.HttpException ex)
                 {
-                    throw new HTTPCrestronException(ex.Response == null ? (CrestronClientResponseHTTP)null : new CrestronClientResponseHTTP(ex.Response), (Exception)ex);
+                    throw new HTTPCrestronException(ex.Response == null ? null : new CrestronClientResponseHTTP(ex.Response), ex);
                 }
             }
 
@@ -275,7 +275,7 @@ namespace Janus.Comms
             {
                 set
                 {
-                    ((CrestronSimplSharpNetHTTP.HttpOutgoingRequestResponse)this.Request).ContentBytes = value;
+                    this.Request.ContentBytes = value;
                 }
             }
 
@@ -283,7 +283,7 @@ namespace Janus.Comms
             {
                 set
                 {
-                    ((CrestronSimplSharpNetHTTP.HttpOutgoingRequestResponse)this.Request).ContentString = value;
+                    this.Request.ContentString = value;
                 }
             }
 
@@ -291,13 +291,13 @@ namespace Janus.Comms
             {
                 set
                 {
-                    ((CrestronSimplSharpNetHTTP.HttpRequestResponse)this.Request).Header.ContentType = value;
+                    this.Request.Header.ContentType = value;
                 }
             }
 
             public void SetHeaderValue(string key, string value)
             {
-                ((CrestronSimplSharpNetHTTP.HttpRequestResponse)this.Request).Header.SetHeaderValue(key, value);
+                this.Request.Header.SetHeaderValue(key, value);
             }
         }
 
@@ -322,7 +322,7 @@ namespace Janus.Comms
             {
                 get
                 {
-                    return ((CrestronSimplSharpNetHTTP.HttpRequestResponse)this._response).Header.FirstHeader;
+                    return this._response.Header.FirstHeader;
                 }
             }
 
@@ -330,7 +330,7 @@ namespace Janus.Comms
             {
                 get
                 {
-                    return ((CrestronSimplSharpNetHTTP.HttpIncomingRequestResponse)this._response).ContentBytes;
+                    return this._response.ContentBytes;
                 }
             }
 
@@ -338,14 +338,14 @@ namespace Janus.Comms
             {
                 get
                 {
-                    return ((CrestronSimplSharpNetHTTP.HttpIncomingRequestResponse)this._response).ContentString;
+                    return this._response.ContentString;
                 }
             }
 
             public void GetHeaders(Dictionary<string, string> outHeaders)
             {
-                foreach (CrestronSimplSharpNetHTTP.HttpHeader httpHeader in ((CrestronSimplSharpNetHTTP.HttpRequestResponse)this._response).Header)
-                    outHeaders[httpHeader.Name] = ((CrestronSimplSharpNetHTTP.HttpHeaderBase)httpHeader).Value;
+                foreach (CrestronSimplSharpNetHTTP.HttpHeader httpHeader in this._response.Header)
+                    outHeaders[httpHeader.Name] = httpHeader.Value;
             }
         }
     }

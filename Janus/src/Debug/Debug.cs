@@ -392,16 +392,13 @@ namespace Janus.Debug
 		
 		private bool _wanted(string subsystem, uint level, uint maxDebugLen)
 		{
-            CustomLoggerCheck check;
-
             if (_onCheckCustomLogger != null)
             {
                 _localCustomLogger = null;
 
                 foreach (CustomLoggerCheck logCheck in _onCheckCustomLogger.GetInvocationList())
                 {
-                    check = (CustomLoggerCheck)logCheck;
-                    _localCustomLogger = check(this);
+                    _localCustomLogger = logCheck(this);
                     if (_localCustomLogger != null)
                         break;
                 }

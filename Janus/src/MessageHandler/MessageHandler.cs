@@ -104,7 +104,7 @@ namespace Janus.MessageHandler {
 				byte[] data;
 				if (!_characterSpacing) {
 					data = ENCODING.GetBytes(msg.Message.ToString().ToCharArray());
-					DBG.dbin("COMMS > ", (byte[])data, "COMMS");
+					DBG.dbin("COMMS > ", data, "COMMS");
 					_comms.SendData(data);
 				} else {
 					String cmd = msg.Message.ToString();
@@ -112,7 +112,7 @@ namespace Janus.MessageHandler {
 					this.StartEchoTimer();
 					_spacedChar = cmd[0];
 					data = ENCODING.GetBytes(_spacedChar.ToString().ToCharArray());
-					DBG.dbin("COMMS > ", (byte[])data, "COMMS");
+					DBG.dbin("COMMS > ", data, "COMMS");
 					_comms.SendData(data);
 					_spacedData = cmd.Substring(1);
 					_spacedTimeout = msg.Timeout;
@@ -165,7 +165,7 @@ namespace Janus.MessageHandler {
 
 		protected void OnReceivedFromNetwork(byte[] rxData) {
 			MessageItem lastMsg = _currentMessage;
-			DBG.dbin("COMMS < ", (byte[])rxData, "COMMS");
+			DBG.dbin("COMMS < ", rxData, "COMMS");
 			this._inputBuffer += ENCODING.GetString(rxData, 0, rxData.Length);
 			DBG.v("OnReceivedFromNetwork inputBuffer = " + _inputBuffer, "INPUT_BUFFER");
 			if (_hasSerialEcho && _characterSpacing) {

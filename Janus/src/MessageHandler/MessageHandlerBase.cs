@@ -614,7 +614,7 @@ namespace Janus.MessageHandler {
 		public void Dispose() {
 			// Dispose of managed resources.
 			Dispose(true);
-			// 3.  Suppress finalization of this disposed instance.
+			// Suppress finalization of this disposed instance.
 			GC.SuppressFinalize(this);
 		}
 		#endregion

@@ -24,7 +24,7 @@ namespace Janus.Xml
         public string Name
         {
             get {
-                return ((XName)this._element.Name).ToString();
+                return this._element.Name.ToString();
             }
         }
 
