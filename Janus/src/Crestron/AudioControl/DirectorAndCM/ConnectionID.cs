@@ -28,7 +28,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 			if((inputID & MASK_VALID) != 0)
 			{
 				int type = inputID & MASK_TYPE;
-				int index = inputID & 0x000F;
+				int index = inputID & MASK_ID;
 				int danteID = (inputID >> 8);
             
 				switch(type)
@@ -54,7 +54,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 					}
 				break;
 				case TYPE_LOCAL: // Talvitra Inputs
-					if((inputID & 0x000F) == 0)
+					if((inputID & MASK_ID) == 0)
 					{
 						inputName = "LX";
 					}
@@ -112,7 +112,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 							else
 							{
 								// convert to zero based
-								inputID = (ushort)((match.Groups[2].Value[0]-'a'));
+								inputID = (ushort)(match.Groups[2].Value[0]-'a');
 
 								if(inputID > 15)
 								{
@@ -138,7 +138,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 						case "V" : // Dante
 							inputID = ushort.Parse(match.Groups[2].Value);
 
-							if(inputID > 4)
+							if(inputID > DanteDevice.MAX_DANTE_ID)
 							{
 								inputID = 0;
 								break;
@@ -197,15 +197,15 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 				switch(type)
 				{
 				case TYPE_GROUP:
-					outputName = "GRP" + ((outputID & 0x000F) + 1);
+					outputName = "GRP" + ((outputID & MASK_ID) + 1);
 					break;
 
 				case TYPE_DIGITAL:
-					outputName = "DXO" + (char)((outputID & 0x000F) + 'a');
+					outputName = "DXO" + (char)((outputID & MASK_ID) + 'a');
 					break;
 
 				default:
-					outputName = "Z" + ((outputID & 0x000F) + 1);
+					outputName = "Z" + ((outputID & MASK_ID) + 1);
 					break;
 				}
 			}
@@ -232,7 +232,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 					}
 					else if(outputName.StartsWith("DXO")) // Talvitra
 					{
-						outputID = ConstructOutputID(danteID, true, TYPE_DIGITAL, (ushort)(((int)(outputName[3])) - 'a'));
+						outputID = ConstructOutputID(danteID, true, TYPE_DIGITAL, (ushort)(outputName[3] - 'a'));
 					}
 					else if(outputName.StartsWith("Z"))
 					{
@@ -328,7 +328,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 		{
 			if((id & (MASK_VALID | MASK_STEREO)) == MASK_VALID && IDType(id) != TYPE_GROUP)
 			{
-				id = (ushort)((id & ~0x000F) | MASK_STEREO | ((id & 0x000F) >> 1));
+				id = (ushort)((id & ~MASK_ID) | MASK_STEREO | ((id & MASK_ID) >> 1));
 			}
 
 			return id;

@@ -226,7 +226,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         /// <summary>
         /// Receive buffer size passed to TCPSocketClient.Initialise in StartComms.
         /// </summary>
-        private int _ipBufferSize = 32000;
+        private int _ipBufferSize = Socket.DEFAULT_BUFFERSIZE;
         /// <summary>
         /// One level handler per slot for each adjustable level, indexed the same way as
         /// _zonesAndGroups.
@@ -379,7 +379,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             int outIndex = ConnectionID.IndexFromID(output);
             switch (outType)
             {
-                case ConnectionID.TYPE_DIGITAL: return outIndex + 4;
+                case ConnectionID.TYPE_DIGITAL: return outIndex + NUM_ANALOG_ZONES;
                 case ConnectionID.TYPE_ANALOG: return outIndex;
                 default: return outIndex + NUM_ZONES;
             }
@@ -516,7 +516,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 // jumps to 5 so that row maps to slot 4, the first digital zone. On a 2-zone model
                 // the rows then map to slots 0, 1, 4 and 5, and the loop ends after the next row
                 // because i reaches 6.
-                if (type == "Digital Out A") i = 5;
+                if (type == "Digital Out A") i = FIRST_DIGITAL_ZONE;
 
                 zone = _zonesAndGroups[i - 1];
 
@@ -542,20 +542,18 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 // offset -10
                 string bass = zones[numFields * zIndex + (int)CSVMap.BASS];
                 DBG.v("bass: " + bass);
-                const ushort bassOffset = 10;
                 int bassValue = int.Parse(bass);
                 // The device reports bass from -10 to 10 and the handler holds 0 to 20. For
                 // example, "-4" becomes 6 and "10" becomes 20.
-                bassValue = bassValue + bassOffset;
+                bassValue = bassValue + (int)Bass.OFFSET;
                 this._zoneBass[i - 1].UpdateLevelToActualValue(bassValue);
 
                 string treble = zones[numFields * zIndex + (int)CSVMap.TREBLE];
                 DBG.v("treble: " + treble);
                 // offset -10
-                const ushort trebleOffset = 10;
                 // Same shift as bass: a reported "3" becomes a handler level of 13.
                 int trebleValue = int.Parse(treble);
-                trebleValue = trebleValue + trebleOffset;
+                trebleValue = trebleValue + (int)Treble.OFFSET;
                 this._zoneTreble[i - 1].UpdateLevelToActualValue(trebleValue);
 
                 string eq = zones[numFields * zIndex + (int)CSVMap.EQ];
@@ -684,12 +682,12 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 this._digitalZones[j] = ConnectionID.ConstructOutputID(danteDeviceID, true, ConnectionID.TYPE_DIGITAL, (ushort)j);
                 // Digital zones take slots 4 and 5, which matches the +4 offset in OutputToIndex.
-                this._zonesAndGroups[j + 4] = this._digitalZones[j];
+                this._zonesAndGroups[j + NUM_ANALOG_ZONES] = this._digitalZones[j];
             }
-            for (k = 0; k < 4; k++)
+            for (k = 0; k < NUM_GROUPS; k++)
             {
                 // Groups take slots 6 to 9, which matches the +NUM_ZONES offset in OutputToIndex.
-                this._zonesAndGroups[k + 6] = ConnectionID.ConstructOutputID(danteDeviceID, true, ConnectionID.TYPE_GROUP, (ushort)k);
+                this._zonesAndGroups[k + NUM_ZONES] = ConnectionID.ConstructOutputID(danteDeviceID, true, ConnectionID.TYPE_GROUP, (ushort)k);
             }
             // Input and output counts advertised to the control system. The input numbers are
             // fixed, while the analog output count follows the model.
@@ -809,9 +807,9 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         /// <param name="oldState"></param>
 		private void ConnectionStateChanged(int newState, int oldState)
 		{
-			// Only the value 32767 counts as connected; every other state is handled as a
+			// Only OPERATIONAL counts as connected; every other state is handled as a
 			// disconnect.
-			if (newState == 32767)
+			if (newState == MessageHandler.MessageHandlerBase.OPERATIONAL)
 			{
 				/* Dispatch connection message when the communication layer is up */
 				DBG.i("CONNECTED");
@@ -905,7 +903,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 
             DBG.d("SwitcherSetVolume() " + zi);
             this._zoneVolume[zi].Level = value;
-            this._zoneVolume[zi].UpdateLevelToActualValue((float)value);
+            this._zoneVolume[zi].UpdateLevelToActualValue(value);
         }
         private void _setVolume(ushort output, ushort value) {
             // Values outside 0 to 100 are logged and dropped. For example, 35 sent to a zone
@@ -960,7 +958,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             int zi = this.OutputToIndex(output);
             DBG.d("SwitcherSetBass()");
             this._zoneBass[zi].Level = value;
-            this._zoneBass[zi].UpdateLevelToActualValue((float)value);
+            this._zoneBass[zi].UpdateLevelToActualValue(value);
         }
         public void _setBass(ushort output, ushort value) {
             DBG.d("SwitcherSetBass()");
@@ -1008,7 +1006,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             int zi = this.OutputToIndex(output);
             DBG.d("SwitcherSetTreble()");
             this._zoneTreble[zi].Level = value;
-            this._zoneTreble[zi].UpdateLevelToActualValue((float)value);
+            this._zoneTreble[zi].UpdateLevelToActualValue(value);
         }
         public void _setTreble(ushort output, ushort value)
         {
@@ -1095,7 +1093,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             int zi = this.OutputToIndex(output);
             DBG.d("SwitcherSetLipsync()");
             this._zoneLipsync[zi].Level = value;
-            this._zoneLipsync[zi].UpdateLevelToActualValue((float)value);
+            this._zoneLipsync[zi].UpdateLevelToActualValue(value);
         }
         public void _setLipsync(ushort output, ushort value)
         {
@@ -1135,7 +1133,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             if (input == 0)
             {
                 // turn off unit when input none
-                this.ZoneSetPower(output, (ushort)0);
+                this.ZoneSetPower(output, 0);
             }
             else
             {
@@ -1154,7 +1152,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 {
                     ZoneInputDelegate(output, input);
                 }
-                this._msgHandler.SendMessage("" + zone + "source" + cmd, "ZONE_SWITCH" + output);
+                this._msgHandler.SendMessage(zone + "source" + cmd, "ZONE_SWITCH" + output);
             }
         }
 
@@ -1293,7 +1291,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 }
                 // No local state changes here; _zoneGroup is updated only when the next SYSTEMSTAT
                 // reply is parsed.
-                this._msgHandler.SendMessage("" + ConnectionID.OutputIDToName(zone) + "incGRP" + group, null);
+                this._msgHandler.SendMessage(ConnectionID.OutputIDToName(zone) + "incGRP" + group, null);
             }
             else
             {

@@ -539,7 +539,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             // Each call builds a new client, so StartComms can be called again to reconnect with
             // the current settings.
             var sockClient = new TCPSocketClient();
-            sockClient.Initialise(_ipAddress, _port, 32000);
+            sockClient.Initialise(_ipAddress, _port, Socket.DEFAULT_BUFFERSIZE);
 
 
             // Apparently old connection can be concurrently reset, and so be prevented from disposing.
@@ -640,7 +640,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                         id = newDante,
                         ipAddress = ipAddress,
                         port = port,
-                        model = (DirectorModels)_model == DirectorModels.M4800D ? DanteModel.M4800D : DanteModel.M6800D
+                        model = _model == DirectorModels.M4800D ? DanteModel.M4800D : DanteModel.M6800D
                     };
                 }
             }
@@ -661,10 +661,10 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 
         private void ConnectionStateChanged(int newState, int oldState)
         {
-            // A newState of 32767 counts as connected and any other value as disconnected.
+            // A newState of OPERATIONAL counts as connected and any other value as disconnected.
             // Feedback goes out only when _connected actually changes, so repeated events of the
             // same kind are dropped.
-            if (newState == 32767)
+            if (newState == MessageHandlerBase.OPERATIONAL)
             {
                 DBG.d("CONNECTED");
                 if (_connected != true)
@@ -778,7 +778,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                         // cache and no throttle.
                         if ((paramNumeric != 0xFFFF) && (ZoneLoudnessDelegate != null))
                         {
-                            ZoneLoudnessDelegate((ushort)zone, (ushort)paramNumeric);
+                            ZoneLoudnessDelegate(zone, (ushort)paramNumeric);
                         }
                         break;
                     // The raw parameter text is the source name, and updateSwitch resolves it.
@@ -798,14 +798,14 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                     case "bass":
                         if (paramNumeric != 0xFFFF)
                         {
-                            updateBass(zone, (ushort)(paramNumeric + 10));
+                            updateBass(zone, (ushort)(paramNumeric + Bass.OFFSET));
                         }
                         break;
                     case "treble":
                         // Same -10..+10 to 0..20 shift as bass.
                         if (paramNumeric != 0xFFFF)
                         {
-                            updateTreble(zone, (ushort)(paramNumeric + 10));
+                            updateTreble(zone, (ushort)(paramNumeric + Treble.OFFSET));
                         }
                         break;
                     // The lipsync value follows the command word, as in Z1lipsync13.
@@ -1049,11 +1049,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                     break;
                 case CsvMap.BASS:
                     // Same -10..+10 to 0..20 shift as live replies.
-                    tempValue = int.Parse(value) + 10;
+                    tempValue = int.Parse(value) + Bass.OFFSET;
                     updateBass(zone, (ushort)tempValue);
                     break;
                 case CsvMap.TREBLE:
-                    tempValue = int.Parse(value) + 10;
+                    tempValue = int.Parse(value) + Treble.OFFSET;
                     updateTreble(zone, (ushort)tempValue);
                     break;
                 case CsvMap.GROUP:
@@ -1384,7 +1384,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 DBG.d("setVolume - Zone Invalid for Model : " + zone);
             }
-            else if (valueCheck(value, 100, 0) == false)
+            else if (valueCheck(value, Volume.MAX, Volume.MIN) == false)
             {
                 DBG.d("setVolume Out Of Range - zone: " + zone + " state: " + value);
             }
@@ -1418,7 +1418,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             DBG.i("setVolumeStep - zone: " + zone + " state: " + state);
 
             // A state of 1 means up; any other value means down.
-            bool incVolume = (state == 1) ? true : false;
+            bool incVolume = state == 1;
 
             //validate zone
             if (!validZoneForModel(zone))
@@ -1512,13 +1512,13 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 DBG.d("setBass - Zone Invalid for Model : " + zone);
             }
-            else if (valueCheck(state, 20, 0) == false)
+            else if (valueCheck(state, Bass.MAX, Bass.MIN) == false)
             {
                 DBG.d("setBass Out Of Range - zone: " + zone + " state: " + state);
             }
             else
             {
-                int bassValue = state - 10;
+                int bassValue = state - Bass.OFFSET;
 
                 sendToQueue(ConnectionID.OutputIDToName(zone)
                             + "setbass" + bassValue, "SET_BASS" + zone);
@@ -1546,7 +1546,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             DBG.i("setBassStep - zone: " + zone + " state: " + state);
 
             // A state of 1 means up; any other value means down.
-            bool incBass = (state == 1) ? true : false;
+            bool incBass = state == 1;
 
             //validate zone
             if (!validZoneForModel(zone))
@@ -1581,13 +1581,13 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 DBG.d("setTreble - Zone Invalid for Model : " + zone);
             }
-            else if (valueCheck(state, 20, 0) == false)
+            else if (valueCheck(state, Treble.MAX, Treble.MIN) == false)
             {
                 DBG.d("setTreble Out Of Range - zone: " + zone + " state: " + state);
             }
             else
             {
-                int trebleValue = state - 10;
+                int trebleValue = state - Treble.OFFSET;
 
                 sendToQueue(ConnectionID.OutputIDToName(zone)
                             + "settreble" + trebleValue, "SET_TREBLE" + zone);
@@ -1615,7 +1615,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             DBG.i("setTrebleStep - zone: " + zone + " state: " + state);
 
             // A state of 1 means up; any other value means down.
-            bool incTreble = (state == 1) ? true : false;
+            bool incTreble = state == 1;
 
             //validate zone
             if (!validZoneForModel(zone))
@@ -1660,9 +1660,8 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             }
             else
             {
-                int value = (int)state;
                 sendToQueue(ConnectionID.OutputIDToName(zone)
-                            + "setlipsync" + value, "SET_LIPSYNC" + zone);
+                            + "setlipsync" + state, "SET_LIPSYNC" + zone);
                 updateLipsyncFb(zone, state);
             }
         }
@@ -1677,7 +1676,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             DBG.i("setLipsyncStep - zone: " + zone + " state: " + state);
 
             // A state of 1 means up; any other value means down.
-            bool incLipsync = (state == 1) ? true : false;
+            bool incLipsync = state == 1;
 
             //validate zone
             if (!validZoneForModel(zone))
@@ -2002,8 +2001,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         internal sealed class Volume
         {
             /// <summary>
-            /// Bounds used by ZoneSetVolumeStep. ZoneSetVolume checks the same 0..100 with
-            /// literals.
+            /// Bounds used by ZoneSetVolume and ZoneSetVolumeStep.
             /// </summary>
             public const ushort MIN = 0;
             public const ushort MAX = 100;
@@ -2017,8 +2015,8 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             public const ushort MAX = 20;
             public const ushort INCREMENT = 1;
             /// <summary>
-            /// The 0..20 scale with offset 10 matches the plus and minus 10 applied inline when
-            /// sending and parsing bass.
+            /// The 0..20 scale with offset 10: it is subtracted when sending bass and added back
+            /// when parsing it.
             /// </summary>
             public const ushort OFFSET = 10;        // Zone level = DSP + Offset
         }
@@ -2029,7 +2027,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             public const ushort MAX = 20;
             public const ushort INCREMENT = 1;
             /// <summary>
-            /// Same offset arrangement as bass, applied inline for treble.
+            /// Same offset arrangement as bass, for treble.
             /// </summary>
             public const ushort OFFSET = 10;        // Zone level = DSP + Offset
         }

@@ -80,7 +80,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 			string deviceJson;
 			if (!_deviceStore.GetString(DEVICES_KEY, out deviceJson))
 			{
-				_devices = new DanteDevice[4];
+				_devices = new DanteDevice[DanteDevice.MAX_DANTE_ID];
 			}
 			else
 			{
@@ -92,7 +92,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 				catch (Exception e)
 				{
 					DBG.e("Failed to deserialise persistent devices: " + e + "; json: " + deviceJson);
-					_devices = new DanteDevice[4];
+					_devices = new DanteDevice[DanteDevice.MAX_DANTE_ID];
 				}
 			}
 
@@ -409,10 +409,10 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 				var newDevices = JsonConvert.DeserializeObject<DanteDevice[]>(body);
 
 				// Check that all objects in the array are valid
-				bool validDevices = newDevices != null && newDevices.Length == 4;
+				bool validDevices = newDevices != null && newDevices.Length == DanteDevice.MAX_DANTE_ID;
 				if (validDevices)
 				{
-					for (int i = 0; validDevices && i < 4; i++)
+					for (int i = 0; validDevices && i < DanteDevice.MAX_DANTE_ID; i++)
 					{
 						var device = newDevices[i];
 						validDevices = device == null || (device.id == i + 1
@@ -425,7 +425,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 				if (validDevices)
 				{
 					// Update the connection fields of the new devices based on their previous state
-					for(int i = 0; i < 4; i++)
+					for(int i = 0; i < DanteDevice.MAX_DANTE_ID; i++)
 					{
 						if(newDevices[i] != null)
 						{
@@ -504,7 +504,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 				DBG.d("Old devices: " + dbgOldDriverJson);
 			}
 
-			for (int dIndex = 0; dIndex < 4; dIndex++)
+			for (int dIndex = 0; dIndex < DanteDevice.MAX_DANTE_ID; dIndex++)
 			{
 				var device = _devices[dIndex];
 
@@ -552,7 +552,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 							driver = director;
 							driverConstructor = delegate()
 							{
-								director.Init(device.ipAddress, device.port, 1, (ushort) (device.model == DanteModel.M4800D ? 5 : 6), device.id);
+								director.Init(device.ipAddress, device.port, 1, (ushort) (device.model == DanteModel.M4800D ? SwitcherDirector.DirectorModels.M4800D : SwitcherDirector.DirectorModels.M6800D), device.id);
 								director.StartComms();
 								return director;
 							};
@@ -655,7 +655,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 		private DataStore _deviceStore;
 		private DanteDevice[] _devices;
 
-		private IDanteSwitcher[] _drivers = new IDanteSwitcher[4];
+		private IDanteSwitcher[] _drivers = new IDanteSwitcher[DanteDevice.MAX_DANTE_ID];
 
 		private bool _disposed;
 	}
