@@ -68,7 +68,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         public override void Initialize(object driverData)
         {
             base.Initialize(driverData);
-            if ((_instance == null))
+            if (_instance == null)
             {
                 _instance = new SwitcherCM();
                 _instance.ConnectedDelegate = _onConnectedDelegate;
@@ -107,14 +107,14 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         private void _onBassDelegate(ushort zone, ushort level)
         {
             _extenderFeedback($"Bass {level}", zone, (extender) => {
-                extender.BassPercent = (int)Janus.Utils.Maths.Scale((float)level, 0.0F, 20.0F, 0.0F, 100F);
+                extender.BassPercent = (int)Janus.Utils.Maths.Scale(level, 0.0F, 20.0F, 0.0F, 100F);
             });
         }
         private void _onTrebleDelegate(ushort zone, ushort level)
         {
             _extenderFeedback($"Treble {level}", zone, (extender) => 
             {
-                extender.TreblePrecent = (int)Janus.Utils.Maths.Scale((float)level, 0.0F, 20.0F, 0.0F, 100F);
+                extender.TreblePrecent = (int)Janus.Utils.Maths.Scale(level, 0.0F, 20.0F, 0.0F, 100F);
             });
         }
         private void _onAudioSwitchDelegate(ushort zone, ushort input)
@@ -139,13 +139,13 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             string apiId = null;
             switch (type)
             {
-                case 0:
+                case ConnectionID.TYPE_ANALOG:
                     apiId = $"OUTPUT#{index}";
                     break;
-                case 32:
-                    apiId = $"OUTPUT#{index + 4}";
+                case ConnectionID.TYPE_DIGITAL:
+                    apiId = $"OUTPUT#{index + SwitcherCM.NUM_ANALOG_ZONES}";
                     break;
-                case 64:
+                case ConnectionID.TYPE_GROUP:
                     apiId = $"GROUP#{index}";
                     break;
                 default:
@@ -179,9 +179,9 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             {
                 var id = Int32.Parse(ident.Replace("INPUT#", ""));
                 if (id <= 8) {
-                    return ConnectionID.ConstructInputID(0, false, 0, (ushort)(id - 1));
+                    return ConnectionID.ConstructInputID(0, false, ConnectionID.TYPE_ANALOG, (ushort)(id - 1));
                 }
-                return ConnectionID.ConstructInputID(0, true, 32, (ushort)(id - 9));
+                return ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_DIGITAL, (ushort)(id - 9));
             }
             catch (Exception e)
             {
@@ -202,9 +202,9 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 bool isGroup = ident.IndexOf("GROUP#") >= 0;
                 var id = Int32.Parse(ident.Replace("OUTPUT#", "").Replace("GROUP#", ""));
 
-                if (isGroup) { return ConnectionID.ConstructOutputID(0, false, 4 * 16, (ushort)(id - 1)); }
-                if (id < 5) { return ConnectionID.ConstructOutputID(0, false, 0, (ushort)(id - 1)); }
-                return ConnectionID.ConstructOutputID(0, true, 2 * 16, (ushort)(id - 5));
+                if (isGroup) { return ConnectionID.ConstructOutputID(0, false, ConnectionID.TYPE_GROUP, (ushort)(id - 1)); }
+                if (id < SwitcherCM.FIRST_DIGITAL_ZONE) { return ConnectionID.ConstructOutputID(0, false, ConnectionID.TYPE_ANALOG, (ushort)(id - 1)); }
+                return ConnectionID.ConstructOutputID(0, true, ConnectionID.TYPE_DIGITAL, (ushort)(id - SwitcherCM.FIRST_DIGITAL_ZONE));
             }
             catch (Exception e)
             {
@@ -265,7 +265,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             if (!String.IsNullOrEmpty(extender.ApiIdentifier))
             {
                 var zone = _outputIdFromIdent(extender.ApiIdentifier);
-                if (zone > 0) { _instance.ZoneSetMute(zone, (ushort)1); }
+                if (zone > 0) { _instance.ZoneSetMute(zone, 1); }
             }
         }
 
@@ -277,7 +277,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             if (!String.IsNullOrEmpty(extender.ApiIdentifier))
             {
                 ushort zone = _outputIdFromIdent(extender.ApiIdentifier);
-                if (zone > 0) { _instance.ZoneSetMute(zone, (ushort)0); }
+                if (zone > 0) { _instance.ZoneSetMute(zone, 0); }
             }
         }
 
@@ -289,7 +289,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             if (!String.IsNullOrEmpty(extender.ApiIdentifier))
             {
                 ushort zone = _outputIdFromIdent(extender.ApiIdentifier);
-                if (zone > 0) { _instance.ZoneSetPower(zone, (ushort)1); }
+                if (zone > 0) { _instance.ZoneSetPower(zone, 1); }
             }
         }
 
@@ -301,7 +301,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             if (!String.IsNullOrEmpty(extender.ApiIdentifier))
             {
                 ushort zone = _outputIdFromIdent(extender.ApiIdentifier);
-                if (zone > 0) { _instance.ZoneSetPower(zone, (ushort)0); }
+                if (zone > 0) { _instance.ZoneSetPower(zone, 0); }
             }
         }
 
@@ -324,7 +324,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             if (!String.IsNullOrEmpty(extender.ApiIdentifier))
             {
                 ushort zone = _outputIdFromIdent(extender.ApiIdentifier);
-                if (zone > 0) { _instance.ZoneSetBass(zone, (ushort)10); }
+                if (zone > 0) { _instance.ZoneSetBass(zone, 10); }
             }
         }
 
@@ -347,7 +347,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
             if (!String.IsNullOrEmpty(extender.ApiIdentifier))
             {
                 ushort zone = _outputIdFromIdent(extender.ApiIdentifier);
-                if (zone > 0) { _instance.ZoneSetTreble(zone, (ushort)10); }
+                if (zone > 0) { _instance.ZoneSetTreble(zone, 10); }
             }
         }
 
@@ -361,7 +361,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         public override void SetUserAttribute(string attributeId, string attributeValue)
         {
 
-            Log("attributeId"+(string)attributeId);
+            Log("attributeId"+attributeId);
             if (string.IsNullOrEmpty(attributeValue))
             {
                 if (EnableLogging)
@@ -370,7 +370,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 }
             }else{
 
-                switch ((string)attributeId)
+                switch (attributeId)
                 {
                     case "Support":
                         ConsoleCommand(attributeValue);

@@ -80,7 +80,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                 int nAnalogOuts = _instance.ConnectionCounts.AnalogOutputs;
                 int nDigitalOuts = _instance.ConnectionCounts.DigitalOutputs;
 
-                ushort allInputsId = ConnectionID.ConstructInputID(0, true, 64, 0);
+                ushort allInputsId = ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_LOCAL, 0);
 
                 foreach (AudioVideoExtender inputExtender in GetRoutableInputs())
                 {
@@ -96,11 +96,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                         ushort inputId = 0;
                         if (inputType == "")
                         {
-                            inputId = ConnectionID.ConstructInputID(0, true, 0, (ushort)(inputNum - 1));
+                            inputId = ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_ANALOG, (ushort)(inputNum - 1));
                         }
                         else if (inputType == "Digital ")
                         {
-                            inputId = ConnectionID.ConstructInputID(0, true, 32, (ushort)(inputNum - FIRST_DIGITAL_INPUT));
+                            inputId = ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_DIGITAL, (ushort)(inputNum - FIRST_DIGITAL_INPUT));
                         }
                         else if (inputType == "Local ")
                         {
@@ -108,7 +108,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                         }
                         else if (inputType == "Bus ")
                         {
-                            inputId = ConnectionID.ConstructInputID(0, true, 64, inputNum);
+                            inputId = ConnectionID.ConstructInputID(0, true, ConnectionID.TYPE_LOCAL, inputNum);
                         }
                         else
                         {
@@ -135,7 +135,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                         else
                         {
                             ushort group = (ushort)(ushort.Parse(oIdMatch.Groups[1].Value) - 1);
-                            ushort outputId = ConnectionID.ConstructOutputID(0, true, 64, group);
+                            ushort outputId = ConnectionID.ConstructOutputID(0, true, ConnectionID.TYPE_GROUP, group);
                             _outputMap[outputId] = outputExtender;
                             _exOutputMap[outputExtender.ApiIdentifier] = outputId;
                         }
@@ -146,11 +146,11 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
                         ushort outputId = 0;
                         if (outputNum < nAnalogOuts)
                         {
-                            outputId = ConnectionID.ConstructOutputID(0, true, 0, outputNum);
+                            outputId = ConnectionID.ConstructOutputID(0, true, ConnectionID.TYPE_ANALOG, outputNum);
                         }
                         else if (outputNum < (nAnalogOuts + nDigitalOuts))
                         {
-                            outputId = ConnectionID.ConstructOutputID(0, true, 32, (ushort)(outputNum - nAnalogOuts));
+                            outputId = ConnectionID.ConstructOutputID(0, true, ConnectionID.TYPE_DIGITAL, (ushort)(outputNum - nAnalogOuts));
                         }
                         if (outputId != 0)
                         {
@@ -182,12 +182,12 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
 
         private void _onBassFeedback(ushort output, ushort level)
         {
-            _extenderFeedback("Bass " + level, output, extender => extender.BassPercent = (int)Maths.Scale((float)level, 0.0f, 20.0f, 0.0f, 100.0f));
+            _extenderFeedback("Bass " + level, output, extender => extender.BassPercent = (int)Maths.Scale(level, 0.0f, 20.0f, 0.0f, 100.0f));
         }
 
         private void _onTrebleFeedback(ushort output, ushort level)
         {
-            _extenderFeedback("Treble " + level, output, extender => extender.TreblePrecent = (int)Maths.Scale((float)level, 0.0f, 20.0f, 0.0f, 100.0f));
+            _extenderFeedback("Treble " + level, output, extender => extender.TreblePrecent = (int)Maths.Scale(level, 0.0f, 20.0f, 0.0f, 100.0f));
         }
 
         private void _extenderFeedback(string fn, ushort zone, Action<AudioVideoExtender> feedback)
@@ -262,13 +262,13 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
         public override void ExtenderSetBass(AudioVideoExtender extender, int percentLevel)
         {
             base.ExtenderSetBass(extender, percentLevel);
-            _extenderAction("Set Bass " + percentLevel, extender.ApiIdentifier, zoneOrGroup => _instance.ZoneSetBass(zoneOrGroup, (ushort)(Maths.Scale((float)percentLevel, 0.0f, 100.0f, 0.0f, 20.0f) + 0.5)));
+            _extenderAction("Set Bass " + percentLevel, extender.ApiIdentifier, zoneOrGroup => _instance.ZoneSetBass(zoneOrGroup, (ushort)(Maths.Scale(percentLevel, 0.0f, 100.0f, 0.0f, 20.0f) + 0.5)));
         }
 
         public override void ExtenderSetTreble(AudioVideoExtender extender, int percentLevel)
         {
             base.ExtenderSetTreble(extender, percentLevel);
-            _extenderAction("Set Treble " + percentLevel, extender.ApiIdentifier, zoneOrGroup => _instance.ZoneSetTreble(zoneOrGroup, (ushort)(Maths.Scale((float)percentLevel, 0.0f, 100.0f, 0.0f, 20.0f) + 0.5)));
+            _extenderAction("Set Treble " + percentLevel, extender.ApiIdentifier, zoneOrGroup => _instance.ZoneSetTreble(zoneOrGroup, (ushort)(Maths.Scale(percentLevel, 0.0f, 100.0f, 0.0f, 20.0f) + 0.5)));
         }
 
         public override void ExtenderSetVolume(AudioVideoExtender extender, uint volume)
