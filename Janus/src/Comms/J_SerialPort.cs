@@ -63,12 +63,12 @@ namespace Janus.Comms
 		private void dataReceived(string rx)
 		{
 			if(_DataRX != null) {
-				byte[] theData = Comms.BYTE_ENCODING.GetBytes(rx.ToString());
+				byte[] theData = Comms.BYTE_ENCODING.GetBytes(rx);
 				_DataRX(this, theData);
 			}
 			
 			if(onReceivedFromNetwork != null) {
-				byte[] theData = Comms.BYTE_ENCODING.GetBytes(rx.ToString());
+				byte[] theData = Comms.BYTE_ENCODING.GetBytes(rx);
 				onReceivedFromNetwork(theData);
 			}
 		}

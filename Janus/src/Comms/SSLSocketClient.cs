@@ -202,12 +202,12 @@ namespace Janus.Comms {
 
 			if (numberOfBytesReceived > 0) {
 				// Only get what we received
-				byte[] sendData = myTCPClient.IncomingDataBuffer.Take(numberOfBytesReceived).ToArray();
+				byte[] receivedData = myTCPClient.IncomingDataBuffer.Take(numberOfBytesReceived).ToArray();
 
 				try {
-					Raise_RX(this, sendData);
+					Raise_RX(this, receivedData);
 					if (onReceivedFromNetwork != null) {
-						onReceivedFromNetwork(sendData);
+						onReceivedFromNetwork(receivedData);
 					}
 				} catch (Exception e) {
 					Debug.Debug.LogException(e);

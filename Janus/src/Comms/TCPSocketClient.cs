@@ -171,8 +171,8 @@ namespace Janus.Comms {
 
 			int numberOfBytesSent = 0;
 			DBG.d( "Attempting synchronous send of " + theData.Length + " bytes" );
-			var sendData = _client.SendData( theData, theData.Length );   // i,e 'abc', 3
-			if( sendData == SocketErrorCodes.SOCKET_OK ) numberOfBytesSent = theData.Length;
+			var result = _client.SendData( theData, theData.Length );   // i,e 'abc', 3
+			if( result == SocketErrorCodes.SOCKET_OK ) numberOfBytesSent = theData.Length;
 			DBG.d( "Synchronous sent " + numberOfBytesSent + " bytes" );
 			Raise_TX( this, numberOfBytesSent );
 		}
@@ -181,8 +181,8 @@ namespace Janus.Comms {
 			bool success = true;
 
 			DBG.d( "Attempting asynchronous send of " + theData.Length + " bytes" );
-			var sendData = _client.SendDataAsync( theData, theData.Length, _onCrestronSocketSend );
-			if( sendData != SocketErrorCodes.SOCKET_OK ) success = false;
+			var result = _client.SendDataAsync( theData, theData.Length, _onCrestronSocketSend );
+			if( result != SocketErrorCodes.SOCKET_OK ) success = false;
 			if( !success ) {
 				DBG.d( "Asynchronous send failed" );
 				Raise_TX( this, 0 );

@@ -130,9 +130,9 @@ namespace Janus.Comms {
 			if (numberOfBytesReceived > 0) {
 
 				// Only get what we received
-				byte[] sendData = myUDPClient.IncomingDataBuffer.Take(numberOfBytesReceived).ToArray();
+				byte[] receivedData = myUDPClient.IncomingDataBuffer.Take(numberOfBytesReceived).ToArray();
 
-				Raise_RX(this, sendData);
+				Raise_RX(this, receivedData);
 
 				// Set the socket listening
 				myUDPClient.ReceiveDataAsync(new UDPServerReceiveCallback(_onCrestronSocketReceive));

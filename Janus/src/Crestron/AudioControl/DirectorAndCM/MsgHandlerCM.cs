@@ -10,7 +10,7 @@ namespace Janus.Crestron.AudioControl.DirectorAndCM
     public class MsgItemCM : MessageItem
     {
 		public bool BracketNeeded { 
-			get { return (ResponseHandler == null) ? false : true; }
+			get { return ResponseHandler != null; }
 		}
 
 		/// <summary>Set once the end bracket is sent for this message, whatever parts its response comes in</summary>
